@@ -16,6 +16,9 @@ public sealed partial record AudioDevice(string Id, string Name, string Descript
     /// <summary>Which family of virtual device this is, if any.</summary>
     public VirtualCables.Driver? Virtual => VirtualCables.Detect(Label);
 
+    /// <summary>Whether this is a virtual device rather than hardware.</summary>
+    public bool IsVirtual => Virtual is not null;
+
     /// <summary>Which individual insertion, so the playback and capture halves of one cable pair up.</summary>
     public string? CableKey => IsVirtual ? VirtualCables.Key(Label) : null;
 }

@@ -184,13 +184,102 @@ public sealed partial class Interpreter
     /// <summary>A failure another attempt would only repeat.</summary>
     private static bool IsFatal(Exception e)
     {
-        return e is RelayException { Why: RelayException.Kind.Unauthorized or RelayException.Kind.Malformed
+        return e is RelayException { Why: RelayException.Kind.NotSignedIn or RelayException.Kind.Malformed
             or RelayException.Kind.Unavailable };
     }
 
     private static string Message(Exception e)
     {
         return e is RelayException or GeminiLiveLeg.GeminiException ? e.Message : Strings.L("翻译连不上");
+    }
+
+    /// <summary>
+    ///     Mints a plan for the call and opens its legs, off the worker. The first connect of a call
+    ///     retries a transient failure after each of <see cref="StartRetryDelays" />; a reconnect that
+    ///     fails goes back to the backoff. The legs are installed on the worker, only while
+    ///     <paramref name="ct" /> is live.
+    /// </summary>
+    private async Task Connect(bool first, int attempt, CancellationToken ct)
+    {
+        Options? options = Current;
+        if (options is null || ct.IsCancellationRequested)
+            return;
+        ILiveLeg? theirs = null;
+        ILiveLeg? mine = null;
+        try
+        {
+            if (DebugFailConnects > 0)
+            {
+                DebugFailConnects--;
+                throw new HttpRequestException("debug: connection failed on purpose");
+            }
+
+            Post(() => Mints++);
+            RelayClient.TranslationPlan plan =
+                await mint(options.MyLanguage, options.TheirLanguage, options.Speak ? 2 : 1, ct);
+            // Their voice wanted: a translation leg that carries audio. Otherwise captions, from
+            // the plan's transcriber while Ming is on, else from the plan's caption model.
+            theirs = options.RemoteVoice
+                ? Leg(GeminiLiveLeg.Plan.From(GeminiLiveLeg.Direction.RemoteToUser, plan, true))
+                : plan.CaptionTranscriber is { } transcriber && !mingOff
+                    ? MingLeg(plan, transcriber, options)
+                    : Leg(GeminiLiveLeg.Plan.From(GeminiLiveLeg.Direction.RemoteToUser, plan, false, plan.CaptionModel));
+            if (options.Speak)
+                mine = Leg(GeminiLiveLeg.Plan.From(GeminiLiveLeg.Direction.UserToRemote, plan, true));
+            await Task.WhenAll(theirs.Connect(ct), mine?.Connect(ct) ?? Task.CompletedTask);
+        }
+        catch (Exception e)
+        {
+            theirs?.Close();
+            mine?.Close();
+            if (ct.IsCancellationRequested)
+                return;
+            Log.Debug($"interpreter: connect failed {e.GetType().Name} (first {first}, try {attempt})");
+            if (first && !IsFatal(e) && IsTransient(e) && attempt < StartRetryDelays.Length)
+            {
+                try
+                {
+                    await Delay(StartRetryDelays[attempt], ct);
+                }
+                catch (OperationCanceledException)
+                {
+                    return;
+                }
+
+                await Connect(true, attempt + 1, ct);
+                return;
+            }
+
+            Post(() =>
+            {
+                if (ct.IsCancellationRequested)
+                    return;
+                if (first || IsFatal(e))
+                    Fail(Message(e));
+                else
+                    ScheduleReconnect();
+            });
+            return;
+        }
+
+        Post(() =>
+        {
+            if (ct.IsCancellationRequested)
+            {
+                theirs.Close();
+                mine?.Close();
+                return;
+            }
+
+            them = theirs;
+            me = mine;
+            if (theirs.Settings.Captions)
+                captions ??= MakeCaptions(options.MyLanguage);
+            State = Phase.Live;
+            segmentStart = Now();
+            Log.Debug($"interpreter: live ({(theirs.Settings.Captions ? "captions " + theirs.Settings.Model : "translation")}, speak {mine is not null})");
+            Emit();
+        });
     }
 
     private void Fail(string message)

@@ -119,7 +119,7 @@ public sealed partial class Interpreter
         Turn turn = leg == GeminiLiveLeg.Direction.RemoteToUser ? themTurn : meTurn;
         // The first piece dates the line; later pieces leave it as is.
         turn.StartedAt ??= now;
-        (kind == GeminiLiveLeg.TextKind.Input ? turn.Src : turn.Dst).Append(text);
+        (kind == GeminiLiveLeg.TextKind.Source ? turn.Src : turn.Dst).Append(text);
         (string, string) live = turn.Noise
             ? ("", "")
             : (turn.Src.ToString().Trim(), turn.Dst.ToString().Trim());

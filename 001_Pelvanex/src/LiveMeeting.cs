@@ -148,7 +148,7 @@ public sealed class LiveMeeting
         source.Start();
         Listening = true;
 
-        notes.Language = () => Languages.EnglishName(settings.NotesCode);
+        notes.Language = () => PelvanexLanguages.EnglishName(settings.NotesCode);
         
         notes.Begin(session.Id);
 

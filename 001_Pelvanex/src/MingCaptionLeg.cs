@@ -250,8 +250,8 @@ public sealed class MingCaptionLeg : ILiveLeg
 
                 return false;
             }
-            catch (RelayException required) when (required.Why is RelayException.Kind.Unauthorized
-                or RelayException.Kind.AccountCapReached)
+            catch (RelayException required) when (required.Why is RelayException.Kind.NotSignedIn
+                or RelayException.Kind.MinutesUsedUp)
             {
                 // The link is gone for good: report it once and stop.
                 if (Interlocked.Exchange(ref ended, 1) == 0)

@@ -179,6 +179,102 @@ public sealed partial class NotesEngine
         _ = Update(id, final: false);
     }
 
+    /// <summary>one pass over a session's transcript: a partial one adds the lines the notes do not cover yet, a final one
+    /// rewrites the notes from the whole transcript. One pass runs at a time; a final asked for meanwhile runs after it.</summary>
+    private async Task Update(string id, bool final)
+    {
+        lock (gate)
+        {
+            if (inFlight)
+            {
+                if (final) pendingFinal = id;
+                return;
+            }
+            inFlight = true;
+            if (final) finalId = id;
+            lastAttempt = DateTime.UtcNow;
+        }
+        try
+        {
+            if (!model.Ready) { SetStatus(State.NoKey); return; }
+            var session = store.Get(id);
+            if (session is null || session.Lines.Count == 0) return;
+            var lines = session.Lines.ToList();
+            var old = session.Notes ?? new MeetingNotes();
+            var from = final ? 0 : Math.Min(old.Covered, lines.Count);
+            if (from >= lines.Count) return;
+            var lang = Language();
+            // Settled topics stay as they are, unless the notes were written in another language.
+            var frozen = final || (writtenIn is not null && writtenIn != lang) ? 0 : Math.Max(0, old.Topics.Count - EditableTopics);
+            var names = SpeakerLabels.Names(session);
+            var times = lines.Select(l => l.T).ToList();
+            SetStatus(State.Updating);
+            var next = final ? await LongFinal(lines, names, lang, lines[0].T) : null;
+            if (next is null)
+            {
+                var raw = await model.Chat(Prompt(old, lines, from, lang, final, names, frozen),
+                    (final ? "Write the notes." : "Update the notes.") + " Write them in " + lang + ".",
+                    6000, TimeSpan.FromSeconds(90));
+                next = Parse(raw, times, lines[from].T);
+                if (next is null) { Log.Debug($"notes: {(final ? "final" : "update")} reply unusable"); SetStatus(State.Failed); return; }
+                if (!final) next.Topics = Merge(old.Topics, frozen, next.Topics);
+            }
+            if (!Written(next, lang)) { Log.Debug($"notes: reply not in {lang}, dropped"); SetStatus(State.Failed); return; }
+            CarryTimes(old, next);
+            next.Covered = lines.Count;
+            next.Final = final;
+            next.UpdatedAt = DateTimeOffset.Now;
+            store.SetNotes(id, next);
+            lock (gate)
+            {
+                writtenIn = lang;
+                if (ShownId == id) Notes = next;
+            }
+            Log.Debug($"notes: {(final ? "final" : "update")} {next.Topics.Count} topics, {lines.Count} lines");
+            SetStatus(State.Idle);
+        }
+        catch (RelayException e)
+        {
+            Log.Debug("notes: relay refused " + e.Why);
+            SetStatus(e.Why switch
+            {
+                RelayException.Kind.NotSignedIn => State.NoKey,
+                RelayException.Kind.RateLimited or RelayException.Kind.Unavailable => State.RateLimited,
+                _ => State.Failed,
+            });
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException)
+        {
+            Log.Debug("notes: relay unreachable " + e.GetType().Name);
+            SetStatus(State.Unreachable);
+        }
+        catch (Exception e)
+        {
+            Log.Debug("notes: pass failed " + e.GetType().Name);
+            SetStatus(State.Failed);
+        }
+        finally
+        {
+            string? queued;
+            lock (gate)
+            {
+                inFlight = false;
+                lastAttempt = DateTime.UtcNow;
+                if (final) finalId = null;
+                queued = pendingFinal;
+                pendingFinal = null;
+            }
+            if (final) FinalDone?.Invoke(id);
+            if (queued is not null) await Update(queued, final: true);
+        }
+    }
+
+    private void SetStatus(State state)
+    {
+        Status = state;
+        Changed?.Invoke();
+    }
+
     /// <summary>the earliest times the old notes knew for the same points, conclusions and to-dos, kept in the new notes;
     /// a topic starts no later than its earliest point</summary>
     public static void CarryTimes(MeetingNotes old, MeetingNotes next)

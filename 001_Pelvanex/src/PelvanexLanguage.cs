@@ -2,7 +2,11 @@ namespace Pelvanex;
 
 // A language Pelvanex offers: its code, its own name, a short label
 // for the tab, and a flag.
-public sealed record PelvanexLanguage(string Code, string Label, string Short, string Flag);
+public sealed record PelvanexLanguage(string Code, string Label, string Short, string Flag)
+{
+    /// <summary>The name lists show: the language's own name.</summary>
+    public string Name => Label;
+}
 
 public static class PelvanexLanguages
 {

@@ -485,7 +485,7 @@ public sealed class RelayClient
         {
             throw new RelayException(RelayException.Kind.Unavailable, Strings.L("翻译服务暂不可用"));
         }
-        var incomplete = new RelayException(RelayException.Kind.Server, "Relay returned an incomplete translation session.");
+        var incomplete = new RelayException(RelayException.Kind.Malformed, "Relay returned an incomplete translation session.");
         TranslationPlan.Leg Leg(string key)
         {
             var leg = json["sessions"]?[key];

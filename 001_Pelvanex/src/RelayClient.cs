@@ -126,7 +126,9 @@ public sealed class RelayException(RelayException.Kind kind, string message) : E
         NotesRequirePro,
         RateLimited,
         Unavailable,
-        Server
+        Server,
+        /// <summary>A reply the relay should not have sent, such as an incomplete translation session.</summary>
+        Malformed
     }
     /// <summary>
     /// Why carries the kind so callers can branch on it instead of parsing the message text.

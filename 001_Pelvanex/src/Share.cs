@@ -39,7 +39,7 @@ public sealed class ShareClient(RelayClient relay) {
                                                           Dictionary<string, string>? headers = null) {
         // Not being signed in becomes a 401 with an empty body, so callers handle it like a server
         // 401. Transport failures and timeouts become null.
-        try { return await relay.Send(path, method: method, body: body, auth: true, headers: headers); }
+        try { return await relay.Send(path, method: method, body: body, authed: true, headers: headers); }
         catch (RelayException e) when (e.Why == RelayException.Kind.NotSignedIn)
             { return (401, new JsonObject()); }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { return null; }

@@ -46,6 +46,17 @@ public sealed class UpdateChecker
     Timer timer;
     int checking;
 
+    /// <param name="lastChecked">When the last good check was, as the caller kept it.</param>
+    /// <param name="remember">Told the time of each good check, to keep it across restarts.</param>
+    public UpdateChecker(DateTimeOffset? lastChecked, Action<DateTimeOffset> remember)
+    {
+        LastChecked = lastChecked;
+        this.remember = remember;
+        http = new HttpClient(Handler());
+        // Read from the environment when set (a dev build checks only then); no address is built in.
+        Feed = Environment.GetEnvironmentVariable("PELVANEX_UPDATE_FEED") ?? "";
+    }
+
     /// <summary>Checks now, then every fifteen minutes checks again once Every has
     /// passed since the last good check.</summary>
     public void Start()
