@@ -1,0 +1,83 @@
+using System.Text.Json.Nodes;
+
+namespace Pelvanex.Tests;
+
+public class NotesTests
+{
+    const string Chinese = """
+        {"title":"发布计划","summary":"讨论了新版本的发布时间。",
+         "topics":[{"start":0,"title":"发布时间","summary":"下周发布。","points":[{"text":"下周二发布","evidence":["L2"]}],"evidence":["L1"]}],
+         "conclusions":[{"text":"下周二发布","evidence":["L2"]}],"todos":[],"terms":[]}
+        """;
+
+    /// <summary>A relay whose notes endpoint replies with <paramref name="reply" /> as the model's text.</summary>
+    static FakeRelay Notes(Func<string, (int Status, string Text)> reply) => new((method, path, body) =>
+    {
+        if (!path.StartsWith("/api/desktop/notes")) return (200, "{}");
+        var (status, text) = reply(body);
+        return (status, status == 200 ? new JsonObject { ["text"] = text }.ToJsonString() : """{"error":"no"}""");
+    });
+
+    static (SessionStore Store, string Id) Meeting(int lines, int minute)
+    {
+        var store = new SessionStore();
+        var id = store.Begin(new DateTimeOffset(2026, 1, 5, 10, minute, 0, TimeSpan.Zero)).Id;
+        for (var i = 0; i < lines; i++)
+            store.Append(id, new TranscriptLine { Id = $"h{i + 1}-g", Src = $"We ship the release next Tuesday, part {i + 1}.", T = i * 10 });
+        return (store, id);
+    }
+
+    [Fact]
+    public async Task Live_notes_come_while_the_meeting_runs_and_final_notes_when_it_ends()
+    {
+        var (store, id) = Meeting(3, 1);
+        var relay = Notes(_ => (200, Chinese));
+        var notes = new NotesEngine(new RelayNotesModel(relay.Client()), store);
+        var done = new List<string>();
+        notes.FinalDone += done.Add;
+
+        notes.Begin(id);
+        await TestRoot.Eventually(() => !notes.Notes.IsEmpty, seconds: 15);
+        Assert.Contains("still going on", relay.Requests[0].Body);
+        Assert.Equal(3, store.Get(id)!.Notes!.Covered);
+        Assert.False(store.Get(id)!.Notes!.Final);
+
+        store.Append(id, new TranscriptLine { Id = "h4-g", Src = "Anna writes the announcement.", T = 40 });
+        await notes.Finish();
+        var final = store.Get(id)!.Notes!;
+        Assert.True(final.Final);
+        Assert.Equal(4, final.Covered);
+        Assert.Equal("发布时间", final.Topics[0].Title);
+        Assert.Equal(10, final.Topics[0].PointTime(0));
+        Assert.Contains("has just ended", relay.Requests[^1].Body);
+        Assert.Equal([id], done);
+        Assert.False(notes.Settling(id));
+    }
+
+    [Fact]
+    public async Task A_reply_that_is_unusable_or_in_the_wrong_language_is_not_kept_and_relay_errors_set_the_state()
+    {
+        var (store, id) = Meeting(2, 2);
+        var reply = (200, "I cannot help with that.");
+        var notes = new NotesEngine(new RelayNotesModel(Notes(_ => reply).Client()), store);
+
+        await notes.Generate(id);
+        Assert.Equal(NotesEngine.State.Failed, notes.Status);
+        Assert.Null(store.Get(id)!.Notes);
+
+        reply = (200, Chinese.Replace("发布计划", "Release plan").Replace("讨论了新版本的发布时间。", "They discussed the release date.")
+            .Replace("发布时间", "Release date"));
+        await notes.Generate(id);
+        Assert.Equal(NotesEngine.State.Failed, notes.Status);
+        Assert.Null(store.Get(id)!.Notes);
+
+        reply = (429, "");
+        await notes.Generate(id);
+        Assert.Equal(NotesEngine.State.RateLimited, notes.Status);
+
+        var signedOut = new NotesEngine(new RelayNotesModel(Notes(_ => (200, Chinese)).Client(signedIn: false)), store);
+        await signedOut.Generate(id);
+        Assert.Equal(NotesEngine.State.NoKey, signedOut.Status);
+        Assert.Null(store.Get(id)!.Notes);
+    }
+}
