@@ -111,10 +111,11 @@ public class StartTests
     {
         var updates = new UpdateChecker(null, _ => { }) { Feed = Release(TestRoot.Folder("feed"), "tampered", "installer"), Current = "2.0.0" };
         await updates.Check();
+        var downloads = Directory.GetDirectories(Path.GetTempPath(), "PelvanexUpdate-*").Length;
 
         var refused = await Assert.ThrowsAsync<UpdateChecker.Failure>(() => updates.Download(updates.Available!));
 
         Assert.Equal("下载的文件校验不通过", refused.Key);
-        Assert.Empty(Directory.GetDirectories(Path.GetTempPath(), $"PelvanexUpdate-9.1.0-*"));
+        Assert.Equal(downloads, Directory.GetDirectories(Path.GetTempPath(), "PelvanexUpdate-*").Length);
     }
 }
