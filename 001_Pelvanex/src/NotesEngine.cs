@@ -17,7 +17,8 @@ public sealed partial class NotesEngine
     public const int LiveMaxTopics = 12;
     public const int TopicSummaryLimit = 160;
     /// <summary>
-    /// Not used in the code shown. Merge receives the frozen count as a parameter.
+    /// The latest topics a partial pass may still change; the ones before them are frozen, and
+    /// Merge receives that frozen count as a parameter.
     /// </summary>
     public const int EditableTopics = 2;
     /// <summary>
