@@ -1,9 +1,12 @@
+using System.Drawing;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Forms;
 using System.Windows.Threading;
-using VirtualCables = Pelvanex.Core.VirtualCables;
+using VirtualCables = Pelvanex.VirtualCables;
 using Control = System.Windows.Controls.Control;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using MenuItem = System.Windows.Controls.MenuItem;
@@ -15,9 +18,9 @@ namespace Pelvanex.App;
 sealed class Controller
 {
     readonly System.Windows.Application application;
-    public readonly AppSettings Settings;
+    public readonly AppSettings Settings = AppSettings.Load();
     public readonly RelayClient Relay;
-    public readonly SessionStore Store;
+    public readonly SessionStore Store = new();
     public readonly NotesEngine Notes;
     public readonly FolderExporter FolderExport;
     public readonly LiveMeeting Live;
@@ -56,7 +59,7 @@ sealed class Controller
     public double? UpdateProgress { get; private set; }
     public string? UpdateFailure { get; private set; }
     public bool UpdatePageOpened { get; private set; }
-    readonly NotifyIcon tray;
+    readonly NotifyIcon tray = new();
     Icon? idleIcon, liveIcon, updateIcon;
     bool problemNotified;
     Action? balloonClicked;
@@ -523,10 +526,10 @@ sealed class Controller
     /// The one sentence a capture problem looks like.
     public static string? RouteNote(AudioRoute.Plan plan) => plan.Notes.FirstOrDefault() switch
     {
-        AudioRoute.Note.NeedThemCable => Strings.L("听译音要先装 VB-CABLE，现在只显示文字"),
-        AudioRoute.Note.CableTaken => Strings.L("说话已占用唯一一条虚拟线，再装一条才能听译音"),
-        AudioRoute.Note.NoSpeaker => Strings.L("没有找到扬声器或耳机，现在只显示文字"),
-        AudioRoute.Note.NeedMeCable => Strings.L("翻译我说的话要先装 VB-CABLE"),
+        AudioRoute.Note.NoCableForVoice => Strings.L("听译音要先装 VB-CABLE，现在只显示文字"),
+        AudioRoute.Note.SecondCableForVoice => Strings.L("说话已占用唯一一条虚拟线，再装一条才能听译音"),
+        AudioRoute.Note.NoSpeakers => Strings.L("没有找到扬声器或耳机，现在只显示文字"),
+        AudioRoute.Note.NoCableForSpeaking => Strings.L("翻译我说的话要先装 VB-CABLE"),
         AudioRoute.Note.NoMicrophone => Strings.L("没有找到麦克风"),
         _ => null,
     };
@@ -665,7 +668,7 @@ sealed class Controller
         {
             Interpreter.Phase.Failed => engine.Failure ?? Strings.L("翻译连不上"),
             Interpreter.Phase.Reconnecting => Strings.L("网络波动，正在重新连接…"),
-            Interpreter.Phase.Ready => null,
+            Interpreter.Phase.Live => null,
             _ => Settings.RemoteVoice || Settings.Speak ? RouteNote(interp!.Plan) : null,
         });
         // After a failure the account is re-read, so plan or minutes shown stay current.
@@ -950,7 +953,7 @@ sealed class Controller
         // Re-open at the first thing that is not done.
         var (account, hear, _) = SetupDone;
         // With no step given, it opens at sign-in, then hearing, then the sample.
-        var at = step ?? (!account ? 0 : !hear ? 1 : 2);
+        var at = step ?? (!account ? 2 : !hear ? 0 : 1);
         if (onboarding is null)
         {
             onboarding = new Onboarding(this, Arrived == "--installed");
@@ -975,7 +978,7 @@ sealed class Controller
         mainWindow?.Select(id, tab);
     }
     public void Play(string arg) => mainWindow?.DebugPlay(arg);
-    public JsonObject DebugSearch(string text, int step)
+    public JsonObject DebugSearch(string? text, int step = 0)
     {
         if (mainWindow is null) ShowRecords();
         return mainWindow!.DebugSearch(text, step);

@@ -243,7 +243,7 @@ static class DebugServer
                 {
                     var outcome = await client.Share(session, options);
                     Log.Debug(outcome is ShareClient.Outcome.Shared ok
-                        ? $"share: {ok.Record.Url} ({ShareText.Status(ok.Record)})"
+                        ? $"share: {ok.Record.Url} ({ShareText.Status(ok.Record, null)})"
                         : outcome is ShareClient.Outcome.Failed f ? "share: failed " + f.Code
                         : "share: ?");
                 });

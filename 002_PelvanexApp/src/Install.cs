@@ -289,6 +289,10 @@ internal static partial class Install
 		key.SetValue("NoRepair", 1, RegistryValueKind.DWord);
 	}
 
+	/// The shell's link object (CLSID_ShellLink); it is used through IShellLinkW.
+	[ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+	class ShellLink { }
+
 	/// <summary>
 	/// The method order must match the COM vtable exactly; reordering or removing any member breaks
 	/// every call after it.

@@ -33,7 +33,7 @@ internal sealed class Interpretation : IDisposable
             themPlayer = new DevicePlayer(speakers, TtsPlayer.OutRate);
             // Passthrough exists only for loopback capture. With a cable the original audio
             // already reaches the speakers by its own path.
-            if (plan.ThemSource == AudioRoute.Them.SystemAudio)
+            if (plan.ThemSource == AudioRoute.Them.Loopback)
                 passthrough = new DevicePlayer(speakers, AudioConvert.Rate16k);
         }
         // Setting engine.Echo here shares one guard between the engine and the mic.
@@ -192,4 +192,16 @@ internal sealed class DevicePlayer(AudioDevice device, int rate)
         stopped = true;
         speaker?.End();
     }
+}
+
+/// What the model's voice is played at: 24 kHz mono.
+internal static class TtsPlayer
+{
+    public const int OutRate = 24000;
+}
+
+/// What the capture path hands on: 16 kHz mono.
+internal static class AudioConvert
+{
+    public const int Rate16k = Audio.Rate;
 }

@@ -57,7 +57,7 @@ internal sealed partial class NotesWindow
 
         // The notes status counts only while listening and only in the three states that Bars
         // shows. Other status changes leave the bars as they are.
-        var notesKey = $"{app.Live.Problem}|{(app.Live.Listening && app.Notes.Status is NotesEngine.State.Unavailable or NotesEngine.State.Offline or NotesEngine.State.Failed ? (object)app.Notes.Status : null)}|{app.Settings.ShowInCapture}|{hiddenFromCapture}";
+        var notesKey = $"{app.Live.Problem}|{(app.Live.Listening && app.Notes.Status is NotesEngine.State.RateLimited or NotesEngine.State.Unreachable or NotesEngine.State.Failed ? (object)app.Notes.Status : null)}|{app.Settings.ShowInCapture}|{hiddenFromCapture}";
         if (notesKey != barsKey)
         {
             barsKey = notesKey;
@@ -204,9 +204,9 @@ internal sealed partial class NotesWindow
         {
             // not needs-you: it comes back or it does not, the subtitles have the words
             var state = app.Notes.Status;
-            if (state == NotesEngine.State.Unavailable)
+            if (state == NotesEngine.State.RateLimited)
                 Bar(Ui.StatusLine(Ui.Tone.Waiting, Strings.L("纪要稍后补上，字幕照常")));
-            else if (state == NotesEngine.State.Offline)
+            else if (state == NotesEngine.State.Unreachable)
                 Bar(Ui.StatusLine(Ui.Tone.Waiting, Strings.L("纪要等网络恢复 · 字幕照常")));
             else if (state == NotesEngine.State.Failed)
                 Bar(Ui.StatusLine(Ui.Tone.Info, Strings.L("这轮纪要没写好 · 下轮自动补上")));
@@ -273,16 +273,16 @@ internal sealed partial class NotesWindow
         {
             var heard = app.Live.SessionId is { } id ? app.Store.Get(id)?.Lines.Count ?? 0 : 0;
             var state = app.Notes.Status;
-            var blocked = state is NotesEngine.State.SignedOut or NotesEngine.State.InvalidKey;
+            var blocked = state is NotesEngine.State.NoKey or NotesEngine.State.InvalidKey;
             // While listening, the placeholder shows unless notes are blocked by sign-in or key,
             // or a first version is being made from lines already heard.
-            if (app.Live.Listening && !blocked && (state != NotesEngine.State.Working || heard <= 0))
+            if (app.Live.Listening && !blocked && (state != NotesEngine.State.Updating || heard <= 0))
                 return Listening(heard);
 
             var (message, detail) = state switch
             {
-                NotesEngine.State.Working => (Strings.L("正在整理纪要…"), ""),
-                NotesEngine.State.SignedOut => (Strings.L("生成纪要需要登录 Pelvanex"), ""),
+                NotesEngine.State.Updating => (Strings.L("正在整理纪要…"), ""),
+                NotesEngine.State.NoKey => (Strings.L("生成纪要需要登录 Pelvanex"), ""),
                 NotesEngine.State.InvalidKey => (Strings.L("这个 key 无效，请检查是否复制完整，或重新创建一个"), ""),
                 _ => ("", ""),
             };

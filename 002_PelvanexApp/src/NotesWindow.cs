@@ -165,7 +165,7 @@ internal sealed partial class NotesWindow : Window
 
     private string? Due()
     {
-        if (app.Notes.Status == NotesEngine.State.Working && !app.Notes.Notes.IsEmpty)
+        if (app.Notes.Status == NotesEngine.State.Updating && !app.Notes.Notes.IsEmpty)
             return Strings.L("正在整理纪要…");
         if (app.Notes.NextUpdate is { } next && app.Live.Listening)
             return Strings.LF("%@ 秒后更新", Math.Max(1, (int)Math.Ceiling((next - DateTime.UtcNow).TotalSeconds)));

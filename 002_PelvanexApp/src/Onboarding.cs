@@ -580,7 +580,7 @@ sealed class Onboarding : Window
     FrameworkElement SampleStep()
     {
         var play = Ui.Button(playing ? Strings.L("正在播放…") : Strings.L("播放示例"), () => PlaySample(), Ui.Kind.Accent,
-            "M6.5,4.5 L15.5,10 L6.5,15.5 Z", width: 40);
+            "M6.5,4.5 L15.5,10 L6.5,15.5 Z");
         play.IsEnabled = !playing;
         play.MinWidth = 132;
 
@@ -636,8 +636,8 @@ sealed class Onboarding : Window
 
         // The cable ends the meeting app should use: the microphone side for Speak, the
         // speaker side for hearing the other side translated.
-        var speak = AudioRoute.Decide(app.Devices, translate: false, speakOn: true);
-        var voice = AudioRoute.Decide(app.Devices, translate: true, speakOn: false);
+        var speak = AudioRoute.Decide(app.Devices, wantVoice: false, wantSpeak: true);
+        var voice = AudioRoute.Decide(app.Devices, wantVoice: true, wantSpeak: false);
         // These fallback names are used when no matching cable end is found.
         string mine = speak.MeCable?.OutputName ?? "CABLE Output";
         string theirs = voice.ThemCable?.InputName ?? "CABLE Input";

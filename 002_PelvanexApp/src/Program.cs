@@ -20,15 +20,15 @@ static class Program
 
             // A null process path becomes an empty string, which is compared against the install
             // path.
-            var lg = LegacyUpgrade.Parse(args, ours: SetupPlan.Same(Environment.ProcessPath ?? "", Install.Exe));
+            var lg = LegacyUpgrade.Parse(args, runningInstalled: SetupPlan.Same(Environment.ProcessPath ?? "", Install.Exe));
             if (lg.FromUpdater) return SetupWindow.RunFrom1x(lg);
 
-            switch (SetupPlan.Decide(attended: false, Environment.ProcessPath ?? "", Install.Exe,
+            switch (SetupPlan.Decide(dev: false, Environment.ProcessPath ?? "", Install.Exe,
                 Install.InstalledVersion(), Controller.Version))
             {
                 case SetupPlan.Step.Install: return SetupWindow.Run(SetupWindow.Mode.Install);
                 case SetupPlan.Step.Upgrade: return SetupWindow.Run(SetupWindow.Mode.Upgrade);
-                case SetupPlan.Step.OpenInstalled:
+                case SetupPlan.Step.Open:
                     // Hand over to the installed copy.
                     Native.LetOthersTakeForeground();
                     Install.Launch("--opened");

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -537,10 +538,10 @@ internal sealed class SettingsWindow : Window
         var defended = FolderExportFormat.Protected(folder);
         var (headline, detail) = problem.Kind switch
         {
-            FolderExporter.Kind.NoAccess => (Strings.LF("没有权限写入 %@", shortPath),
+            FolderExporter.Kind.Denied => (Strings.LF("没有权限写入 %@", shortPath),
                 waiting > 0 ? Strings.LF("%lld 场会议没存上，允许后自动补存", waiting)
                     : defended ? Strings.L("在 Windows 安全中心里允许Retalk，或换个文件夹") : Strings.L("换个文件夹，或在它的属性里允许写入")),
-            FolderExporter.Kind.Gone => (Strings.LF("找不到 %@", shortPath),
+            FolderExporter.Kind.Missing => (Strings.LF("找不到 %@", shortPath),
                 Strings.L("接上或换个文件夹后自动补存")),
             _ => (Strings.L("没存上"), problem.Message ?? ""),
         };
@@ -549,7 +550,7 @@ internal sealed class SettingsWindow : Window
             Ui.Helper(detail));
         DockPanel row = new();
         // The security button appears only for a protected folder that refused access.
-        if (problem.Kind == FolderExporter.Kind.NoAccess && defended)
+        if (problem.Kind == FolderExporter.Kind.Denied && defended)
         {
             var security = Ui.Button(Strings.L("打开 Windows 安全中心"), FolderExportUi.OpenSecurity);
             security.Margin = new(12, 0, 0, 0);
@@ -560,7 +561,7 @@ internal sealed class SettingsWindow : Window
         row.Children.Add(text);
         return new Border
         {
-            Background = problem.Kind == FolderExporter.Kind.NoAccess ? Palette.AccentPale : Palette.Mica,
+            Background = problem.Kind == FolderExporter.Kind.Denied ? Palette.AccentPale : Palette.Mica,
             CornerRadius = new CornerRadius(9), Padding = new Thickness(12, 10, 12, 10), Margin = new Thickness(0, 8, 0, 8),
             Child = row,
         };

@@ -3,7 +3,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using Pelvanex.Core;
+using Pelvanex;
 
 namespace Pelvanex.App;
 
@@ -268,7 +268,7 @@ internal sealed class ShareWindow : Window
         var choice = Ui.Choice(
             ShareClient.PaidDays.Select(d => (d.ToString(), ShareText.DaysOption(d, paid))),
             days.ToString(), v => days = int.Parse(v), width: 190,
-            offered: v => ShareClient.Offered(int.Parse(v), paid));
+            enabled: v => ShareClient.Offered(int.Parse(v), paid));
         stack.Children.Add(Row(Strings.L("有效期"), choice));
 
         stack.Children.Add(Row(
@@ -581,7 +581,7 @@ internal sealed class ShareWindow : Window
         // that failed.
         try { Clipboard.SetText(text); copied = what; }
         // The clipboard is busy: the panel simply doesn't say "copied".
-        catch (Exception e) { Pelvanex.Core.Log.Debug($"share: copy failed {e.GetType().Name}"); }
+        catch (Exception e) { Pelvanex.Log.Debug($"share: copy failed {e.GetType().Name}"); }
     }
 
     private enum Step { Settings, Working, Done, Failed }

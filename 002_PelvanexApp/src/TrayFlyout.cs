@@ -223,7 +223,7 @@ internal sealed class TrayFlyout : Window
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
             row.ColumnDefinitions.Add(new ColumnDefinition());
             var stop = Ui.Button(Strings.L("结束"), () => t.Do(() => app.RequestStop()),
-                Ui.Kind.Pale, "M6.5,4 H13.5 A2.5,2.5 0 0 1 16,6.5 V13.5 A2.5,2.5 0 0 1 13.5,16 H6.5 A2.5,2.5 0 0 1 4,13.5 V6.5 A2.5,2.5 0 0 1 6.5,4 Z", 48, filled: true);
+                Ui.Kind.Pale, "M6.5,4 H13.5 A2.5,2.5 0 0 1 16,6.5 V13.5 A2.5,2.5 0 0 1 13.5,16 H6.5 A2.5,2.5 0 0 1 4,13.5 V6.5 A2.5,2.5 0 0 1 6.5,4 Z", 48, iconFill: true);
             var notes = Ui.Button(app.NotesVisible ? Strings.L("隐藏纪要窗") : Strings.L("显示纪要"),
                 () => t.Do(app.ToggleNotes), Ui.Kind.Standard, "M5.5,2.5 H11.5 L15,6 V17.5 H5.5 Z M11.5,2.5 V6 H15 M8,10 H13 M8,13 H13", 48);
             // Column 1 is the fixed 8-pixel gap, so Stop and Notes split the remaining width
@@ -302,10 +302,10 @@ internal sealed class TrayFlyout : Window
             // in the route, otherwise that app shows nothing.
             var one = all.FirstOrDefault() switch
             {
-                MeetingAudio.Advice.OnSpeakers => Strings.LF("%@ 的扬声器不能选翻译麦克风那条线", proc.Name),
-                MeetingAudio.Advice.RouteThem when (plan2 ?? app.Route).ThemCable is { } front =>
+                MeetingAudio.Advice.SpeakerIsMyCable => Strings.LF("%@ 的扬声器不能选翻译麦克风那条线", proc.Name),
+                MeetingAudio.Advice.SpeakerNotCable when (plan2 ?? app.Route).ThemCable is { } front =>
                     Strings.LF("%@ 的扬声器还没选 %@", proc.Name, front.InputName),
-                MeetingAudio.Advice.RouteMe when (plan2 ?? app.Route).MeCable is { } mine =>
+                MeetingAudio.Advice.MicNotCable when (plan2 ?? app.Route).MeCable is { } mine =>
                     Strings.LF("%@ 的麦克风还没选 %@", proc.Name, mine.OutputName),
                 _ => null
             };
@@ -351,7 +351,7 @@ internal sealed class TrayFlyout : Window
         var records = Ui.Button(Strings.L("会议记录"),
             () => t.Do(app.ShowRecords), Ui.Kind.Standard, "M5.5,2.5 H11.5 L15,6 V17.5 H5.5 Z M11.5,2.5 V6 H15 M8,10 H13 M8,13 H13", 42);
         var quit = Ui.Button(Strings.L("退出"),
-            () => t.Do(app.Quit), Ui.Kind.Standard, "M10,3 V10 M6,5.5 A6,6 0 1 0 14,5.5", 42);
+            () => t.Do(() => app.Quit()), Ui.Kind.Standard, "M10,3 V10 M6,5.5 A6,6 0 1 0 14,5.5", 42);
         Grid.SetColumn(quit, 2);
         bottom.Children.Add(records);
         bottom.Children.Add(quit);
@@ -417,7 +417,7 @@ internal sealed class TrayFlyout : Window
         caption.Margin = new Thickness(0, 0, 12, 0);
         var value2 = Ui.Row(8, Ui.Text(value, 15, Palette.Ink));
         if (tag != null) value2.Children.Add(Gap2(Ui.Badge(tag)));
-        var chevron = Ui.Icon("M6,8 L10,12 L14,8", 14, Palette.Secondary, weight: 1.6);
+        var chevron = Ui.Icon("M6,8 L10,12 L14,8", 14, Palette.Secondary, stroke: 1.6);
         var content = new DockPanel();
         DockPanel.SetDock(caption, Dock.Left);
         DockPanel.SetDock(chevron, Dock.Right);

@@ -296,13 +296,14 @@ internal static class Ui
 
     // A floating card: a soft shadow drawn in concentric low-opacity rings
     // beneath a bordered surface.
-    public static FrameworkElement Floating(UIElement content, Brush background, double radius = 16, bool dark = false)
+    public static FrameworkElement Floating(UIElement content, Brush background, double radius = 16, bool dark = false,
+        bool dropShadow = true)
     {
         // The 8/10/8/6 outer margin plus the 6/4/6/8 card inset leave room for the rings, which
         // reach 4px past the card on each side. With radius 16 the outermost ring has d=4, corner
         // radius 20, and margins of 2, 1, 2, 1.
         var canvas = new Grid { Margin = new(8, 10, 8, 6) };
-        double[] rings = dark ? [0.05, 0.07, 0.10, 0.14] : [0.015, 0.025, 0.04, 0.06];
+        double[] rings = !dropShadow ? [] : dark ? [0.05, 0.07, 0.10, 0.14] : [0.015, 0.025, 0.04, 0.06];
         for (var i = 0; i < rings.Length; i++)
         {
             // d counts down from rings.Length to 1, so the widest ring gets the faintest alpha and
@@ -687,8 +688,9 @@ internal static class Ui
     // bar, with the WindowChrome hit-testing them as caption buttons so
     // double-click and drag behave natively.
     public static FrameworkElement Frameless(Window w, FrameworkElement content,
-        bool resizable = true, double captionHeight = 44, Action? close = null)
+        bool resizable = true, double captionHeight = 44, Action? close = null, double radius = 0, double padding = 0)
     {
+        if (padding > 0) content.Margin = new(padding);
         // UseAeroCaptionButtons is off because the system buttons are replaced by the ones below.
         // The one-pixel bottom glass frame keeps the native frame behaviour behind the window.
         System.Windows.Shell.WindowChrome.SetWindowChrome(w, new System.Windows.Shell.WindowChrome
@@ -696,7 +698,7 @@ internal static class Ui
             CaptionHeight = captionHeight,
             ResizeBorderThickness = new(resizable ? 6 : 0),
             GlassFrameThickness = new(0, 0, 0, 1),
-            CornerRadius = new(0),
+            CornerRadius = new(radius),
             UseAeroCaptionButtons = false,
         });
 
