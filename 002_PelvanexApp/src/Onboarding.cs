@@ -711,7 +711,7 @@ sealed class Onboarding : Window
         cableProgress = null;
         Render();
         // Done needs no message. The page will show the cable once the poll finds it.
-        if (r != CableInstaller.Result.Done)
+        if (r != CableInstaller.Result.Installed)
             Dialogs.Tell(this, Strings.L("虚拟麦克风没装上"), r switch
             {
                 CableInstaller.Result.DownloadFailed => Strings.L("下载失败，检查网络后再试。"),
