@@ -28,30 +28,42 @@ public class NotesTests
     }
 
     [Fact]
-    public async Task Live_notes_come_while_the_meeting_runs_and_final_notes_when_it_ends()
+    public async Task Live_notes_come_while_the_meeting_runs_and_the_final_pass_asked_for_meanwhile_follows()
     {
         var (store, id) = Meeting(3, 1);
-        var relay = Notes(_ => (200, Chinese));
+        using var firstReply = new SemaphoreSlim(0);
+        var relay = Notes(body =>
+        {
+            if (body.Contains("still going on")) firstReply.Wait(TimeSpan.FromSeconds(20));
+            return (200, Chinese);
+        });
         var notes = new NotesEngine(new RelayNotesModel(relay.Client()), store);
         var done = new List<string>();
         notes.FinalDone += done.Add;
+        var shown = new List<int>();
+        notes.Changed += () => { lock (shown) shown.Add(notes.Notes.Covered); };
 
         notes.Begin(id);
-        await TestRoot.Eventually(() => !notes.Notes.IsEmpty, seconds: 15);
-        Assert.Contains("still going on", relay.Requests[0].Body);
-        Assert.Equal(3, store.Get(id)!.Notes!.Covered);
-        Assert.False(store.Get(id)!.Notes!.Final);
-
+        await TestRoot.Eventually(() => relay.Requests.Count == 1, seconds: 15);
+        Assert.Equal(NotesEngine.State.Updating, notes.Status);
         store.Append(id, new TranscriptLine { Id = "h4-g", Src = "Anna writes the announcement.", T = 40 });
         await notes.Finish();
+        Assert.True(notes.Settling(id));
+        Assert.Empty(done);
+
+        firstReply.Release();
+        await TestRoot.Eventually(() => done.Count == 1);
         var final = store.Get(id)!.Notes!;
         Assert.True(final.Final);
         Assert.Equal(4, final.Covered);
         Assert.Equal("发布时间", final.Topics[0].Title);
         Assert.Equal(10, final.Topics[0].PointTime(0));
-        Assert.Contains("has just ended", relay.Requests[^1].Body);
+        Assert.Contains("has just ended", relay.Requests[1].Body);
         Assert.Equal([id], done);
         Assert.False(notes.Settling(id));
+        Assert.Equal(NotesEngine.State.Idle, notes.Status);
+        // The live pass's notes were shown before the final ones replaced them.
+        Assert.Equal([3, 4], shown.Where(c => c > 0).Distinct());
     }
 
     [Fact]

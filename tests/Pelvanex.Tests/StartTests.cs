@@ -35,6 +35,29 @@ public class StartTests
     }
 
     [Fact]
+    public void The_ui_speaks_a_loaded_translation_and_its_source_language_otherwise()
+    {
+        var bundle = new Dictionary<string, IReadOnlyDictionary<string, string>>
+        {
+            ["en"] = new Dictionary<string, string> { ["上次检查 %@"] = "Last checked %@", ["已用 %lld%%"] = "%lld%% used" },
+        };
+        try
+        {
+            Strings.Load(bundle, "en");
+            Assert.Equal("en", Strings.Language);
+            Assert.Equal("Last checked 09:30", Strings.LF("上次检查 %@", "09:30"));
+            Assert.Equal("42% used", Strings.LF("已用 %lld%%", 42));
+            Assert.Equal("纪要", Strings.L("纪要"));
+            Assert.Equal([("zh-Hans", "中文（简体）"), ("en", "English")], Strings.UiLanguages);
+
+            Strings.Load(bundle, "fr");
+            Assert.Equal("zh-Hans", Strings.Language);
+            Assert.Equal("上次检查 09:30", Strings.LF("上次检查 %@", "09:30"));
+        }
+        finally { Strings.Load(new Dictionary<string, IReadOnlyDictionary<string, string>>(), Strings.SourceLanguage); }
+    }
+
+    [Fact]
     public void A_silent_meeting_is_ended_after_its_countdown_and_speech_cancels_the_countdown()
     {
         var t0 = new DateTimeOffset(2026, 3, 1, 10, 0, 0, TimeSpan.Zero);
