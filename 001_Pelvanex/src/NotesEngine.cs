@@ -193,7 +193,6 @@ public sealed partial class NotesEngine
             }
             inFlight = true;
             if (final) finalId = id;
-            lastAttempt = DateTime.UtcNow;
         }
         try
         {

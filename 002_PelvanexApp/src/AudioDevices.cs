@@ -44,11 +44,7 @@ static class AudioDevices
     }
 
     /// What the default speaker is called, or null when there is none.
-    public static string? DefaultSpeakerName()
-    {
-        using var enumerator = new MMDeviceEnumerator();
-        return enumerator.TryGetDefaultAudioEndpoint(DataFlow.Render, Role.Console, out var device) ? device.FriendlyName : null;
-    }
+    public static string? DefaultSpeakerName() => Endpoints.Default(Endpoints.Flow.Render)?.Name;
 
     /// Tells when endpoints come, go, change state or change default.
     public sealed class Watcher : IDisposable
@@ -84,6 +80,14 @@ static class AudioDevices
             return device.State == DeviceState.Active ? device : null;
         }
         catch (Exception) { return null; }
+    }
+
+    /// Stops and releases a recorder; a stop that fails is logged under <paramref name="who" />.
+    internal static void Close(WasapiRecorder recorder, string who)
+    {
+        try { recorder.StopRecording(); }
+        catch (Exception e) { Log.Debug(who + ": stop failed " + e.GetType().Name); }
+        recorder.Dispose();
     }
 
     /// The endpoint's own description ("Speakers", "CABLE Input"), empty when it has none.

@@ -34,12 +34,7 @@ sealed class DeviceRecorder(string deviceId)
     {
         var r = recorder;
         recorder = null;
-        if (r is not null)
-        {
-            try { r.StopRecording(); }
-            catch (Exception e) { Log.Debug("recorder: stop failed " + e.GetType().Name); }
-            r.Dispose();
-        }
+        if (r is not null) AudioDevices.Close(r, "recorder");
         lock (heard) return [.. heard];
     }
 }

@@ -1,4 +1,4 @@
-using System.Buffers.Binary;
+using System.Runtime.InteropServices;
 using System.IO;
 using System.Text;
 using NAudio.MediaFoundation;
@@ -59,8 +59,7 @@ sealed class MediaFoundationAudio : IAudioFiles
         public void Write(ReadOnlySpan<short> pcm)
         {
             if (encoding.IsFaulted) throw new IOException("the encoder stopped", encoding.Exception?.InnerException);
-            var bytes = new byte[pcm.Length * 2];
-            for (var i = 0; i < pcm.Length; i++) BinaryPrimitives.WriteInt16LittleEndian(bytes.AsSpan(i * 2), pcm[i]);
+            var bytes = MemoryMarshal.AsBytes(pcm).ToArray();
             lock (queue)
             {
                 queue.Enqueue(bytes);

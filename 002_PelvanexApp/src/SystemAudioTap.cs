@@ -89,9 +89,7 @@ sealed class SystemAudioTap : IAudioSource
         var r = recorder;
         recorder = null;
         if (r is null) return;
-        try { r.StopRecording(); }
-        catch (Exception e) { Log.Debug("tap: stop failed " + e.GetType().Name); }
-        r.Dispose();
+        AudioDevices.Close(r, "tap");
         Ended?.Invoke(null);
     }
 }
