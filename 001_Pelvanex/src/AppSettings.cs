@@ -6,7 +6,7 @@ namespace Pelvanex;
 public sealed class AppSettings
 {
 	[JsonPropertyName("target")] public string Target { get; set; } = "system";     // "system" or a language code
-	// The language of the notes and the exported file. "system" follows the translation target.
+	// The language of the notes and the exported file. "system" follows the language the subtitles are translated into (Mine).
 	[JsonPropertyName("notesLanguage")] public string NotesLanguage { get; set; } = "system";
 	[JsonPropertyName("pelvanex.pushToTalk")] public bool PushToTalk { get; set; }
 	[JsonPropertyName("pelvanex.mine")] public string Mine { get; set; } = "system";
@@ -56,9 +56,9 @@ public sealed class AppSettings
 	[JsonIgnore] public string TargetCode =>
 		Target == "system" ? Languages.FromSystem(System.Globalization.CultureInfo.CurrentUICulture.Name) : Target;
 
-	/// <summary>Which language the notes and the exported file are written in. The translation target unless chosen apart.</summary>
+	/// <summary>Which language the notes and the exported file are written in. The subtitles' language unless chosen apart.</summary>
 	[JsonIgnore] public string NotesCode =>
-		NotesLanguage == "system" ? TargetCode : NotesLanguage;
+		NotesLanguage == "system" ? PelvanexLanguages.Resolve(Mine) : NotesLanguage;
 
 	public static AppSettings Load()
 	{

@@ -196,7 +196,7 @@ public sealed partial class Interpreter
     /// <summary>
     ///     Mints a plan for the call and opens its legs, off the worker. The first connect of a call
     ///     retries a transient failure after each of <see cref="StartRetryDelays" />; a reconnect that
-    ///     fails goes back to the backoff. The legs are installed on the worker, only while
+    ///     fails transiently goes back to the backoff, any other failure ends the call. The legs are installed on the worker, only while
     ///     <paramref name="ct" /> is live.
     /// </summary>
     private async Task Connect(bool first, int attempt, CancellationToken ct)
@@ -254,7 +254,7 @@ public sealed partial class Interpreter
             {
                 if (ct.IsCancellationRequested)
                     return;
-                if (first || IsFatal(e))
+                if (first || !IsTransient(e))
                     Fail(Message(e));
                 else
                     ScheduleReconnect();
@@ -276,6 +276,7 @@ public sealed partial class Interpreter
             if (theirs.Settings.Captions)
                 captions ??= MakeCaptions(options.MyLanguage);
             State = Phase.Live;
+            reconnects = 0;
             segmentStart = Now();
             Log.Debug($"interpreter: live ({(theirs.Settings.Captions ? "captions " + theirs.Settings.Model : "translation")}, speak {mine is not null})");
             Emit();

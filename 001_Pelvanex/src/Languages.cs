@@ -57,17 +57,23 @@ public static class Languages
     ];
 
     /// <summary>Whether most of the text's letters are in the script of the language with that English name
-    /// (as <c>NotesEngine.Language</c> gives it, e.g. "Simplified Chinese"). A text with no letters passes.</summary>
+    /// (as <c>NotesEngine.Language</c> gives it, e.g. "Simplified Chinese"). A text with no letters passes.
+    /// For a language not written in Latin, a run of Latin letters (a name or term left in English) counts once.</summary>
     public static bool WrittenIn(string text, string language)
     {
         var scripts = Written.FirstOrDefault(w => language.Contains(w.Word, StringComparison.OrdinalIgnoreCase)).Scripts
                       ?? [Script.Latin];
+        var latinWordsOnce = !scripts.Contains(Script.Latin);
         int letters = 0, matching = 0;
+        Script? previous = null;
         foreach (var c in text)
         {
-            if (!char.IsLetter(c)) continue;
+            Script? script = char.IsLetter(c) ? ScriptOf(c) : null;
+            var sameWord = latinWordsOnce && script == Script.Latin && previous == Script.Latin;
+            previous = script;
+            if (script is null || sameWord) continue;
             letters++;
-            if (scripts.Contains(ScriptOf(c))) matching++;
+            if (scripts.Contains(script.Value)) matching++;
         }
         return letters == 0 || matching * 2 > letters;
     }

@@ -16,6 +16,7 @@ public sealed class LiveMeeting
         this.store = store;
         this.notes = notes;
         this.settings = settings;
+        notes.Language = () => PelvanexLanguages.EnglishName(settings.NotesCode);
         captionLines = new System.Collections.Generic.Dictionary<string, string>();
     }
 
@@ -148,8 +149,6 @@ public sealed class LiveMeeting
         source.Start();
         Listening = true;
 
-        notes.Language = () => PelvanexLanguages.EnglishName(settings.NotesCode);
-        
         notes.Begin(session.Id);
 
         Log.Debug("live: started " + session.Id);

@@ -62,9 +62,10 @@ public class MeetingTests
     }
 
     static FakeRelay Relay(Func<int>? status = null) => new((method, path, body) =>
-        path.StartsWith("/api/desktop/translation-sessions")
-            ? (status?.Invoke() ?? 200) is 200 ? (200, PlanJson) : (status!(), """{"error":"relay down"}""")
-            : (200, "{}"));
+        !path.StartsWith("/api/desktop/translation-sessions") ? (200, "{}")
+        : status?.Invoke() is { } refused and not 200
+            ? (refused, refused == 402 ? """{"reason":"included_minutes_exhausted"}""" : """{"error":"relay down"}""")
+            : (200, PlanJson));
 
     [Fact]
     public async Task A_meeting_heard_from_a_wav_file_is_written_to_its_session_file()
@@ -134,21 +135,26 @@ public class MeetingTests
     }
 
     [Fact]
-    public async Task A_dropped_leg_reconnects_and_a_reconnect_the_relay_refuses_ends_the_call()
+    public async Task Dropped_legs_reconnect_however_often_and_a_reconnect_the_relay_refuses_ends_the_call_with_its_reason()
     {
         var status = 200;
         var (engine, legs) = Engine(Relay(() => status).Client());
         await engine.Start(TheirVoice);
         await TestRoot.Eventually(() => engine.State == Interpreter.Phase.Live);
 
-        legs[0].Drop();
-        await TestRoot.Eventually(() => legs.Count == 2 && engine.State == Interpreter.Phase.Live);
-        Assert.Equal(1, engine.Drops);
+        // More drops than the backoff has delays, each reconnected before the next.
+        var drops = Interpreter.ReconnectDelays.Length + 1;
+        for (var i = 0; i < drops; i++)
+        {
+            legs[i].Drop();
+            await TestRoot.Eventually(() => legs.Count == i + 2 && engine.State == Interpreter.Phase.Live);
+        }
+        Assert.Equal(drops, engine.Drops);
 
-        status = 401;
-        legs[1].Drop();
+        status = 402;
+        legs[^1].Drop();
         await TestRoot.Eventually(() => engine.State == Interpreter.Phase.Failed);
-        Assert.Equal("请先登录 Pelvanex", engine.Failure);
-        Assert.Equal(3, engine.Mints);
+        Assert.Equal("本期的翻译时长已用完，升级套餐后继续", engine.Failure);
+        Assert.Equal(drops + 2, engine.Mints);
     }
 }

@@ -5,7 +5,7 @@ namespace Pelvanex.Tests;
 public class NotesTests
 {
     const string Chinese = """
-        {"title":"发布计划","summary":"讨论了新版本的发布时间。",
+        {"title":"发布计划","summary":"Anna 和 Ben 讨论了 Pelvanex Desktop 新版本的发布时间。",
          "topics":[{"start":0,"title":"发布时间","summary":"下周发布。","points":[{"text":"下周二发布","evidence":["L2"]}],"evidence":["L1"]}],
          "conclusions":[{"text":"下周二发布","evidence":["L2"]}],"todos":[],"terms":[]}
         """;
@@ -77,7 +77,7 @@ public class NotesTests
         Assert.Equal(NotesEngine.State.Failed, notes.Status);
         Assert.Null(store.Get(id)!.Notes);
 
-        reply = (200, Chinese.Replace("发布计划", "Release plan").Replace("讨论了新版本的发布时间。", "They discussed the release date.")
+        reply = (200, Chinese.Replace("发布计划", "Release plan").Replace("Anna 和 Ben 讨论了 Pelvanex Desktop 新版本的发布时间。", "They discussed the release date.")
             .Replace("发布时间", "Release date"));
         await notes.Generate(id);
         Assert.Equal(NotesEngine.State.Failed, notes.Status);
