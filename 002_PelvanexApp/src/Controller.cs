@@ -862,7 +862,8 @@ sealed class Controller
         var source = new FileAudioSource(sample, 1);
         var done = new TaskCompletionSource();
         source.Ended += _ => done.TrySetResult();
-        StartListening(source, false);
+        // Translated live when signed in; signed out it only plays.
+        StartListening(source, Relay.SignedIn);
         if (!Live.Listening) return;
         try { new System.Media.SoundPlayer(sample).Play(); }
         catch (Exception e) { Log.Debug("sample: play failed " + e.GetType().Name); }
@@ -951,9 +952,10 @@ sealed class Controller
     public void ShowOnboarding(int? step = null)
     {
         // Re-open at the first thing that is not done.
-        var (account, hear, _) = SetupDone;
-        // With no step given, it opens at sign-in, then hearing, then the sample.
-        var at = step ?? (!account ? 2 : !hear ? 0 : 1);
+        var (account, hear, tried) = SetupDone;
+        // With no step given, it opens at the first step not done in the pages' order: hearing,
+        // the sample, sign-in; 3 once those are done.
+        var at = step ?? (!hear ? 0 : !tried ? 1 : !account ? 2 : 3);
         if (onboarding is null)
         {
             onboarding = new Onboarding(this, Arrived == "--installed");

@@ -31,9 +31,9 @@ internal sealed class Interpretation : IDisposable
         if (plan.Speakers is { } speakers)
         {
             themPlayer = new DevicePlayer(speakers, TtsPlayer.OutRate);
-            // Passthrough exists only for loopback capture. With a cable the original audio
-            // already reaches the speakers by its own path.
-            if (plan.ThemSource == AudioRoute.Them.Loopback)
+            // Passthrough exists only for cable capture: the meeting plays into the cable and is
+            // heard only through it. With loopback it already plays on the speaker the tap records.
+            if (plan.ThemSource == AudioRoute.Them.Cable)
                 passthrough = new DevicePlayer(speakers, AudioConvert.Rate16k);
         }
         // Setting engine.Echo here shares one guard between the engine and the mic.
