@@ -196,8 +196,8 @@ public sealed partial class Interpreter
     /// <summary>
     ///     Mints a plan for the call and opens its legs, off the worker. The first connect of a call
     ///     retries a transient failure after each of <see cref="StartRetryDelays" />; a reconnect that
-    ///     fails transiently goes back to the backoff, any other failure ends the call. The legs are installed on the worker, only while
-    ///     <paramref name="ct" /> is live.
+    ///     fails transiently goes back to the backoff, and any other failure ends the call. The legs
+    ///     are installed on the worker, only while <paramref name="ct" /> is live.
     /// </summary>
     private async Task Connect(bool first, int attempt, CancellationToken ct)
     {
