@@ -16,7 +16,7 @@ public sealed class AppSettings
 	// The key held down to talk.
 	[JsonPropertyName("talkKey")] public string TalkKey { get; set; } = "rcontrol";
 	// What the app listens to: "system" (the sound from the meeting), "room" (the room with your microphone), or "both".
-	[JsonIgnore] public string ListenSourceValue { get; set; } = "system";
+	[JsonPropertyName("listenSource")] public string ListenSourceValue { get; set; } = "system";
 	/// <summary>
 	/// The raw value is normalized through ListenSource.Parse, so the checks below compare against
 	/// parsed values, not whatever was stored.

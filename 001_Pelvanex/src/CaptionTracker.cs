@@ -10,7 +10,7 @@ public sealed class CaptionTracker
     public abstract record Event
     {
         public sealed record Source(int Id, string Text, bool Final) : Event;
-        public sealed record Translation(int Id, string Text) : Event;
+        public sealed record Translation(int Id, string? Text) : Event;
     }
 
     /// <summary>Text plus up to six committed cues of context, oldest first.</summary>
@@ -106,7 +106,7 @@ public sealed class CaptionTracker
                     history[index] = (id, source, string.IsNullOrEmpty(output) ? null : output);
             }
             // Output is null here when both attempts failed.
-            Changed?.Invoke(new Event.Translation(id, output!));
+            Changed?.Invoke(new Event.Translation(id, output));
         });
     }
 

@@ -45,7 +45,12 @@ public sealed class FileAudioSource : IAudioSource
             // One second of zeros (16000 samples), sent even after Stop.
             Samples?.Invoke(new short[chunk * 10]); // trailing silence for endpointing
             Ended?.Invoke(null);
-        });
+        }).ContinueWith(t =>
+        {
+            // A listener that throws ends the stream, and the ended event says so.
+            Log.Debug("file: stream failed " + t.Exception!.InnerException!.GetType().Name);
+            Ended?.Invoke("lost");
+        }, TaskContinuationOptions.OnlyOnFaulted);
     }
 
     public void Stop() => cts?.Cancel();

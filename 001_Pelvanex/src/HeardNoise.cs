@@ -10,7 +10,7 @@ namespace Pelvanex;
 ///
 /// Checks, in order:
 ///   1. Empty/whitespace, or a short label prefix like `Speaker:`.
-///   2. After lower-casing and blanking bracketed annotations and `♪`: non-speech markers —
+///   2. After lower-casing and blanking bracketed annotations and `♪`: a non-speech marker alone —
 ///      `no speech`, `nobody is speaking` (en); `无语音`, `没有说话` (zh-CN); `音声がありません` (ja);
 ///      `음성이 없습니다` (ko).
 ///   3. Short time-stamp strings — `12:34`.
@@ -29,6 +29,8 @@ public static class HeardNoise
     /// "12:3" does not.
     /// </summary>
     static readonly Regex Clock = new(@"^\d{1,2}(:\d{2}){1,2}[.。]?$");
+    /// <summary>What is not a letter or digit, so a marker is compared with the words alone.</summary>
+    static readonly Regex NonWord = new(@"[^\p{L}\p{N}]+");
     static readonly string[] NoSpeech =
     {
         "没有说话", "无语音", "没有语音", "没有人声", "无人声", "没有人说话", "无人说话",
@@ -54,7 +56,8 @@ public static class HeardNoise
         // Bracketed spans become a space rather than nothing, so words on either side stay
         // separate; lower-casing first lets the English markers and fillers match.
         var u = Annotation.Replace(t.ToLowerInvariant(), " ");
-        if (NoSpeech.Any(u.Contains) || Clock.IsMatch(u.Trim())) return true;
+        // A marker counts only as the whole text, so a sentence that has its words in it is kept.
+        if (NoSpeech.Contains(NonWord.Replace(u, " ").Trim()) || Clock.IsMatch(u.Trim())) return true;
 
         var ws = new List<string>();
         var cur = new System.Text.StringBuilder();

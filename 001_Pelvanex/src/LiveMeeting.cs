@@ -138,7 +138,15 @@ public sealed class LiveMeeting
                 // Level and Heard come after Record, so listeners only ever see a buffer that is
                 // already in the file.
                 Level = Rms(buf);
-                Heard?.Invoke(buf);
+                // A listener that throws is logged, so the worker goes on and Stop can end the meeting.
+                try
+                {
+                    Heard?.Invoke(buf);
+                }
+                catch (System.Exception exc)
+                {
+                    Log.Debug("live: a listener failed " + exc.GetType().Name);
+                }
             }
         });
 

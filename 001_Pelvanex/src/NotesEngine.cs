@@ -68,7 +68,7 @@ public sealed partial class NotesEngine
         {
             // No time is given before the first notes exist or while a pass is running, because
             // Tick then follows other rules.
-            lock (gate) return sessionId is not null && !Notes.IsEmpty && !inFlight
+            lock (gate) return sessionId is not null && store.Get(sessionId)?.Notes is { IsEmpty: false } && !inFlight
                 ? lastAttempt.AddSeconds(Interval) : null;
         }
     }
@@ -165,12 +165,14 @@ public sealed partial class NotesEngine
             if (Status == State.NoKey && model.Ready) Status = State.Idle;
             if (sessionId is null || inFlight) return;
             var session = store.Get(sessionId);
+            // The live session's own notes, since Notes may be a stored session's being browsed.
+            var notes = session?.Notes ?? new MeetingNotes();
             // Nothing is done until there are transcript lines beyond the ones the notes already
             // cover.
-            if (session is null || session.Lines.Count <= Notes.Covered) return;
+            if (session is null || session.Lines.Count <= notes.Covered) return;
             // The first notes are written once there are 3 lines or once more than 20 seconds have
             // passed. Later passes wait the full Interval.
-            var due = Notes.IsEmpty ? session.Lines.Count >= 3 || (DateTime.UtcNow - lastAttempt).TotalSeconds > 20
+            var due = notes.IsEmpty ? session.Lines.Count >= 3 || (DateTime.UtcNow - lastAttempt).TotalSeconds > 20
                                     : (DateTime.UtcNow - lastAttempt).TotalSeconds >= Interval;
             if (!due) return;
             id = sessionId;

@@ -274,10 +274,12 @@ public sealed class RelayClient
             return true;
         }
 
-        // A link whose state does not match the pending sign-in is rejected rather than exchanged.
-        if (pending is not null && state != pending)
+        // A link is exchanged only for a sign-in started here: with none pending, or with another
+        // state, it is rejected.
+        if (pending is null || state != pending)
         {
-            Finish(pending, new RelayException(RelayException.Kind.Server, Strings.L("这次登录已过期，请再试一次")));
+            if (pending is not null)
+                Finish(pending, new RelayException(RelayException.Kind.Server, Strings.L("这次登录已过期，请再试一次")));
             return true;
         }
 
@@ -552,11 +554,13 @@ public sealed class RelayClient
     {
         if (Auth is null || !double.IsFinite(minutes) || minutes <= 0) return;
         var body = new Dictionary<string, object?> { ["minutes"] = Math.Round(minutes * 100) / 100 };
-        if (lastMeterSessionId is { } session) body["meterSessionId"] = session;
+        var meter = lastMeterSessionId;
+        if (meter is not null) body["meterSessionId"] = meter;
         try
         {
             await Request("/api/desktop/usage", HttpMethod.Post, body, authed: true);
-            lastMeterSessionId = null;
+            // A session made while this report was under way keeps its own meter id.
+            if (lastMeterSessionId == meter) lastMeterSessionId = null;
         }
         catch (Exception ex) when (ex is HttpRequestException or RelayException or TaskCanceledException)
         {

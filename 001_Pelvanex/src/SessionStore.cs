@@ -170,7 +170,8 @@ public sealed class SessionStore
 		var target = Recording.SystemAudio(id);
 		var raw = Recording.Partial(target);
 		var audio = Audio;
-		if (audio is null || File.Exists(raw) is false) return;
+		// With nothing to rewrap, the end itself is the change listeners are told of.
+		if (audio is null || File.Exists(raw) is false) { Changed?.Invoke(id); return; }
 		try
 		{
 			// The old target is removed first so a failed rewrap cannot leave a stale file looking

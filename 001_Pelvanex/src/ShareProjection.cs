@@ -65,7 +65,7 @@ public static class ShareProjection
         for (var i = 0; i < lines.Count; i++) {
             var l = lines[i];
             // Only translated lines from the other side vote.
-            if (l.Dst == null || l.Speaker == "me") continue;
+            if (string.IsNullOrEmpty(l.Dst) || l.Speaker == "me") continue;
             var key = Base(l.SrcLang) + ">" + Base(l.DstLang);
             count[key] = count.GetValueOrDefault(key) + 1;
             first.TryAdd(key, i);

@@ -38,7 +38,9 @@ public struct SpeechEndDetector
         float rms = Pcm.Rms(samples);
         // Descend instantly to a new low; otherwise relax slowly so a
         // steady noise stops registering as speech within a second or two.
-        floor = rms < floor ? rms : Math.Min(rms, floor * 1.01f);
+        // Below MinRms / FloorFactor the threshold is MinRms whatever the
+        // floor, so it stops there and digital silence cannot pin it at zero.
+        floor = Math.Max(MinRms / FloorFactor, rms < floor ? rms : Math.Min(rms, floor * 1.01f));
         // The threshold never drops below MinRms; with floor 0.01 and factor 1.5, only an RMS of
         // 0.015 or more counts as speech.
         if (rms >= Math.Max(MinRms, floor * FloorFactor))

@@ -80,6 +80,8 @@ public class MeetingTests
         engine.Lined += line => live.AddLine(line.Speaker, line.Src, line.Dst, line.SrcLang, line.DstLang,
             live.At(line.StartedAt), line.Key);
         live.Heard += engine.HearThem;
+        // A listener that fails keeps neither the others from hearing nor the meeting from ending.
+        live.Heard += _ => throw new InvalidOperationException("listener");
 
         await engine.Start(TheirVoice);
         await TestRoot.Eventually(() => engine.State == Interpreter.Phase.Live);
@@ -95,6 +97,43 @@ public class MeetingTests
         Assert.Contains("Hello everyone", line.Src);
         Assert.Contains("大家好", line.Dst);
         Assert.Equal(1, engine.Mints);
+    }
+
+    [Fact]
+    public async Task A_wav_stream_whose_listener_fails_ends_and_says_why()
+    {
+        var wav = Path.Combine(TestRoot.Folder("wav"), "meeting.wav");
+        File.WriteAllBytes(wav, Wav.Bytes(Tone(1)));
+        var source = new FileAudioSource(wav, speed: 0);
+        var ended = new TaskCompletionSource<string?>();
+        source.Ended += why => ended.TrySetResult(why);
+        source.Samples += _ => throw new InvalidOperationException("listener");
+
+        source.Start();
+
+        Assert.Equal("lost", await ended.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public void A_no_speech_marker_is_noise_only_when_it_is_all_that_was_heard()
+    {
+        Assert.True(HeardNoise.Is("No speech."));
+        Assert.False(HeardNoise.Is("We had no dialogue with them before the launch."));
+        Assert.False(HeardNoise.Is("他一直没有说话。"));
+    }
+
+    [Fact]
+    public void An_utterance_ends_in_steady_noise_even_after_digital_silence()
+    {
+        static float[] Level(float rms) => Enumerable.Repeat(rms, 320).ToArray();   // 20 ms
+        var end = new SpeechEndDetector();
+        Assert.False(end.Push(Level(0), 0.02));
+        for (var i = 0; i < 25; i++) Assert.False(end.Push(Level(0.2f), 0.02));
+
+        // Six seconds of a steady hum at 0.01: the floor rises to it, and the pause ends the utterance.
+        var cut = Enumerable.Range(0, 300).Any(_ => end.Push(Level(0.01f), 0.02));
+
+        Assert.True(cut);
     }
 
     [Fact]

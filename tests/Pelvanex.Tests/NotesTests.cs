@@ -67,6 +67,22 @@ public class NotesTests
     }
 
     [Fact]
+    public async Task Browsing_a_stored_meeting_holds_back_neither_the_live_notes_nor_what_is_shown()
+    {
+        var (store, id) = Meeting(3, 3);
+        var stored = store.Begin(new DateTimeOffset(2025, 12, 1, 9, 0, 0, TimeSpan.Zero)).Id;
+        store.SetNotes(stored, new MeetingNotes { Summary = "旧的纪要", Covered = 40 });
+        var notes = new NotesEngine(new RelayNotesModel(Notes(_ => (200, Chinese)).Client()), store);
+
+        notes.Begin(id);
+        notes.Show(stored);
+        await TestRoot.Eventually(() => store.Get(id)!.Notes is not null, seconds: 15);
+
+        Assert.Equal(3, store.Get(id)!.Notes!.Covered);
+        Assert.Equal("旧的纪要", notes.Notes.Summary);
+    }
+
+    [Fact]
     public async Task A_reply_that_is_unusable_or_in_the_wrong_language_is_not_kept_and_relay_errors_set_the_state()
     {
         var (store, id) = Meeting(2, 2);

@@ -32,14 +32,19 @@ public class RelayTests
     [Fact]
     public async Task An_auth_link_from_another_sign_in_is_refused()
     {
-        var client = new RelayClient(FakeRelay.Base, new AuthStore(TestRoot.Folder("auth")), SignInRelay());
+        var relay = SignInRelay();
+        var client = new RelayClient(FakeRelay.Base, new AuthStore(TestRoot.Folder("auth")), relay);
+        // A link that no sign-in here started is not exchanged.
+        Assert.True(client.HandleUrl(new Uri("pelvanex://auth/complete?token=tok&state=unasked")));
         var signIn = client.SignIn(TimeSpan.FromSeconds(20));
 
         client.HandleUrl(new Uri("pelvanex://auth/complete?token=tok&state=somebody-else"));
 
         var refused = await Assert.ThrowsAsync<RelayException>(() => signIn);
         Assert.Equal("这次登录已过期，请再试一次", refused.Message);
+        await Task.Delay(200);
         Assert.False(client.SignedIn);
+        Assert.DoesNotContain(relay.Requests, r => r.Path == "/api/desktop/auth/device/complete");
     }
 
     [Theory]

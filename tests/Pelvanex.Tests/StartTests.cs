@@ -58,6 +58,14 @@ public class StartTests
     }
 
     [Fact]
+    public void What_the_app_listens_to_is_kept_for_the_next_start()
+    {
+        new AppSettings { ListenSourceValue = ListenSource.Both }.Save();
+
+        Assert.True(AppSettings.Load().HearsBoth);
+    }
+
+    [Fact]
     public void A_silent_meeting_is_ended_after_its_countdown_and_speech_cancels_the_countdown()
     {
         var t0 = new DateTimeOffset(2026, 3, 1, 10, 0, 0, TimeSpan.Zero);
