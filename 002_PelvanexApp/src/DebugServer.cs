@@ -188,11 +188,14 @@ static class DebugServer
                 var p = arg.Split('|');
                 // The argument is "wavPath|targetPath"; a missing separator makes p[1] throw.
                 if (app.Store.Audio?.Open(p[1]) is not { } enc) return new JsonObject { ["error"] = "no encoder" };
-                var pcm = Wav.Read(p[0]);
-                // PCM is written in slices of at most 1600 samples; for 4000 samples that gives
-                // 1600, 1600 and 800.
-                for (var i = 0; i < pcm.Length; i += 1600) enc.Write(pcm.AsSpan(i, Math.Min(1600, pcm.Length - i)));
-                enc.Close();
+                try
+                {
+                    var pcm = Wav.Read(p[0]);
+                    // PCM is written in slices of at most 1600 samples; for 4000 samples that gives
+                    // 1600, 1600 and 800.
+                    for (var i = 0; i < pcm.Length; i += 1600) enc.Write(pcm.AsSpan(i, Math.Min(1600, pcm.Length - i)));
+                }
+                finally { enc.Close(); }
                 return new JsonObject { ["ok"] = true };
             }
             case "aacrewrap":
@@ -214,7 +217,9 @@ static class DebugServer
             case "endtimes":
                 app.EndTimes = arg is "" or "off" ? null
                     : arg.Split(' ') is [var qu, var qo, var qa]
-                    ? (double.Parse(qu), double.Parse(qo), double.Parse(qa)) : null;
+                    ? (double.Parse(qu, System.Globalization.CultureInfo.InvariantCulture),
+                        double.Parse(qo, System.Globalization.CultureInfo.InvariantCulture),
+                        double.Parse(qa, System.Globalization.CultureInfo.InvariantCulture)) : null;
                 goto case "state";
             case "endkeep": app.KeepRecording(); goto case "state";
             case "quit": app.Quit(); goto case "state";

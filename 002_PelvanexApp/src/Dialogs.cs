@@ -297,7 +297,7 @@ internal static class FolderExportUi {
 
     /// Fields that change `Line`'s output, for the caller's dirty check.
     public static string Key(Controller app, string id) =>
-        $"{app.FolderExport.On}|{app.FolderExport.FileFor(id)}|{app.FolderExport.IsPending(id)}|{app.FolderExport.Trouble?.Kind}";
+        $"{app.FolderExport.On}|{app.FolderExport.Folder}|{app.Store.Get(id) is { } s && app.FolderExport.Ready(s)}|{app.FolderExport.FileFor(id)}|{app.FolderExport.IsPending(id)}|{app.FolderExport.Trouble?.Kind}";
 
     /// Asks the shell for a folder's display name, so localized folders read as Explorer shows
     /// them; null when it gives none.

@@ -1747,8 +1747,9 @@ internal sealed class MainWindow : Window
             Filter = "Markdown (*.md)|*.md",
             DefaultExt = ".md",
         };
-        if (dialog.ShowDialog(this) == true)
-            File.WriteAllText(dialog.FileName, SessionStore.Markdown(s));
+        if (dialog.ShowDialog(this) != true) return;
+        try { File.WriteAllText(dialog.FileName, SessionStore.Markdown(s)); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Dialogs.Tell(this, Strings.L("没有导出"), e.Message); }
     }
 
     private static string SafeName(string name)

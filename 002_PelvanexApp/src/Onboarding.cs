@@ -373,7 +373,8 @@ sealed class Onboarding : Window
         {
             // Leaves the signed-in tick visible briefly before moving on to Step 4.
             await Task.Delay(600);
-            Go(3);
+            // Back or closing the window during the pause leaves the page where the user put it.
+            if (step == 2 && IsLoaded) Go(3);
         }
     }
 
@@ -605,7 +606,7 @@ sealed class Onboarding : Window
         var work = SystemParameters.WorkArea;
         // Example: a work area from 0 to 1920 gives limit = 1480. The window's Left is then capped
         // at 1480 - 860 = 620, but never below work.Left + 8.
-        double limit = work.Right - 440 - work.Left;
+        double limit = work.Right - 440;
         Left = Math.Max(work.Left + 8, Math.Min(Left, limit - Width));
         playing = true; Render();
         try { await app.PlaySample(); }

@@ -469,8 +469,9 @@ internal sealed class ShareWindow : Window
         // GetStats runs without awaiting from the constructor, so by the time it returns the user
         // may have revoked the link or made a new share. The reference check drops a stale answer
         // for a record that is no longer the one shown. A null result leaves the view count
-        // unknown rather than ending the share.
-        if (stats is null || !ReferenceEquals(record, r)) return;
+        // unknown rather than ending the share. A Working or Failed screen is left as it is, since
+        // Retry in Failed still needs the record.
+        if (stats is null || !ReferenceEquals(record, r) || step is Step.Working or Step.Failed) return;
         if (stats.State != "live")
         {
             // The server saying the share is not live is taken as final, so the stored record is

@@ -714,11 +714,12 @@ internal static class Ui
         caps.Children.Add(Cap("M5,5 L15,15 M15,5 L5,15", Strings.L("关闭"), close ?? w.Close, danger: true));
 
         var root = new Grid { Children = { content, caps } };
-        // Layout runs only when the state changes, so a window that is already maximized when this
-        // is built gets no inset until its state changes.
+        // Layout runs now and whenever the state changes, so a window that is already maximized
+        // when this is built gets its inset too.
         void Layout() => root.Margin = w.WindowState == WindowState.Maximized
             ? new(7) // maximized windows stick out past the screen by the border inset
             : new(0);
+        Layout();
         w.StateChanged += (_, _) => Layout();
         return root;
 
