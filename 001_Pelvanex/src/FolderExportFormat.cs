@@ -15,9 +15,9 @@ namespace Pelvanex;
 /// it is).
 public static class FolderExportFormat
 {
-    /// One name for the row, the `<title>` and the file (issue #41 item 3 —
-    /// the file, the row and the title once disagreed, and the only
-    /// honest name is one that is all three): when the user named the
+    /// One name for the row, the `<title>` and the file (the file, the row
+    /// and the title once disagreed, and the only honest name is one that
+    /// is all three): when the user named the
     /// meeting, their title; otherwise the organizer's notes title; otherwise
     /// the imported file; otherwise the meeting itself.
     public static string Name(Session s)
@@ -30,24 +30,22 @@ public static class FolderExportFormat
         return s.SourceFile is { } f ? Path.GetFileNameWithoutExtension(f) : "";
     }
 
-    /// Cross-platform safe, human readable names (ISSUE AIZ — the host's
-    /// own `:` did not save on NTFS): nothing Windows, macOS or a Markdown
-    /// link chokes on — nor the quote that would corrupt the `title:`
-    /// frontmatter that now carries these names (ISSUE DV's last character;
-    /// ISSUE DX's ghost was this, a name without the quote) — words kept
-    /// (ISSUE DE), whitespace collapsed, Windows' reserved
+    /// Cross-platform safe, human readable names (a `:` does not save on
+    /// NTFS): nothing Windows, macOS or a Markdown link chokes on — nor the
+    /// quote that would corrupt the `title:` frontmatter that now carries
+    /// these names — words kept, whitespace collapsed, Windows' reserved
     /// trailing dot trimmed, capped on whole names. Empty when no name is
     /// worth the words — the file then carries the date alone, which
     /// collides with nothing.
     public static string SafeName(string name)
     {
         var bad = new StringBuilder();
-        foreach (var r in name.EnumerateRunes())                // [ ] from ISSUE DX: a bracket ends
+        foreach (var r in name.EnumerateRunes())                // [ ]: a bracket ends a Markdown link
             bad.Append(r.Value < 32 || r.IsAscii && "/\\:*?\"<>|#^[]".Contains((char)r.Value) ? " " : r.ToString());
         var kept = new StringBuilder();                         // words, not the leaves: ` - `, the em
-        var gap = false;                                        // dash ISSUE DF writes, the `·` ISSUE DE
-        foreach (var r in bad.ToString().EnumerateRunes())      // wrote — four spaces where one rule said
-        {                                                       // one, the `(2)` beside a 1.7 MB export
+        var gap = false;                                        // dash, the `·` — four spaces where one
+        foreach (var r in bad.ToString().EnumerateRunes())      // rule said one
+        {
             // Runs of whitespace become a single space, and leading whitespace is dropped because
             // a space is only written once something has been kept.
             if (Rune.IsWhiteSpace(r)) gap = true;
@@ -58,7 +56,7 @@ public static class FolderExportFormat
         // CJK characters, leaving room in a 255-byte component for the date, a clash suffix and
         // ".md".
         if (Encoding.UTF8.GetByteCount(safe) > 120)             // 240 filled a whole component with a
-        {                                                       // CJK name — ISSUE DV's one hostile host
+        {                                                       // CJK name
             var cut = new StringBuilder(); var n = 0;
             // The cut happens between whole runes, so a surrogate pair or multi-byte character is
             // never split.
@@ -75,7 +73,7 @@ public static class FolderExportFormat
     /// </summary>
     static string Trim(string s) => s.Trim(' ', '.');
 
-    /// A meeting's filename stem, in its own wall clock (ISSUE AIZ): the
+    /// A meeting's filename stem, in its own wall clock: the
     /// fixed date Finder-sorts into chronological order, then — when there
     /// IS a name — the name, so the folder answers "what happened, on
     /// which day" without opening a file. `zone` injects the clock for the
@@ -90,9 +88,9 @@ public static class FolderExportFormat
     }
 
     /// The filename a meeting takes among names already taken: `stem.md`,
-    /// then ` 2`, ` 3` — macOS' own convention (ISSUE AIY's re-exports meet
-    /// EXISTING files, so a differently-named re-author left two files
-    /// carrying the same id).
+    /// then ` 2`, ` 3` — macOS' own convention (re-exports meet EXISTING
+    /// files, so a differently-named re-author left two files carrying
+    /// the same id).
     public static string FileName(string stem, Func<string, bool> taken)
     {
         // This never ends unless `taken` eventually returns false; the first free name wins, for
@@ -106,7 +104,7 @@ public static class FolderExportFormat
 
     /// A value as a YAML double-quoted scalar — names carry quotes,
     /// colons, every language the meetings were spoken in, and a pasted
-    /// CR or tab broke the escape grammar just as a raw one (ISSUE DZ3).
+    /// CR or tab broke the escape grammar just as a raw one.
     public static string Quote(string s)
     {
         var q = new StringBuilder("\"");
@@ -175,8 +173,8 @@ public static class FolderExportFormat
 
     /// `path` is `root` or below it, case-insensitively — trailing slash
     /// tolerated. Path arithmetic is textual, never the filesystem's:
-    /// the file the watcher clobbers (XF) may not exist yet when a
-    /// settings change re-homes the folder under ISSUE AIB's refusals.
+    /// the file the watcher clobbers may not exist yet when a settings
+    /// change re-homes the folder under the refusals of `Protected`.
     public static bool Under(string path, string root)
     {
         // Separators are trimmed from both ends so "C:\A\" and "C:\A" compare equal.
@@ -217,9 +215,8 @@ public static class FolderExportFormat
     }
 
     /// `Up > Notes` — where the folder of meetings sits and what it is
-    /// called, beside the full path a hover or select shows (ISSUE AIV:
-    /// the truth stays reachable, welcome and picker agree on what EMPTY
-    /// means).
+    /// called, beside the full path a hover or select shows (the truth
+    /// stays reachable, welcome and picker agree on what EMPTY means).
     public static string ShortPath(string folder, Func<string, string?>? name = null)
     {
         // A name is chosen in order: the injected lookup's non-empty answer, then the last
@@ -280,8 +277,7 @@ public static class FolderExportFormat
     }
 
     /// The storage homes a write must never touch — every well-known folder
-    /// that is somebody's data, whatever volume Windows moved it to
-    /// (ISSUE AIB's class of refusal).
+    /// that is somebody's data, whatever volume Windows moved it to.
     /// Resolved live — Windows can move a folder anywhere, and a path named
     /// here once is the hole.
     public static List<string> ProtectedRoots()
