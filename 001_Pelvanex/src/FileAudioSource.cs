@@ -28,7 +28,7 @@ public sealed class FileAudioSource : IAudioSource
         {
             var t0 = DateTime.UtcNow;
             // Wav.Read always returns 16 kHz mono, so 1600 samples is 100 ms.
-            const int chunk = 16000 / 10; // 100 ms
+            const int chunk = Audio.Rate / 10; // 100 ms
             for (int off = 0; off < pcm.Length && !token.IsCancellationRequested; off += chunk)
             {
                 var n = Math.Min(chunk, pcm.Length - off);
@@ -37,7 +37,7 @@ public sealed class FileAudioSource : IAudioSource
                 {
                     // Deadlines are measured from t0, not from the last wait, so a late chunk
                     // doesn't delay the rest.
-                    var due = t0 + TimeSpan.FromSeconds((double)(off + chunk) / 16000 / speed);
+                    var due = t0 + TimeSpan.FromSeconds((double)(off + chunk) / Audio.Rate / speed);
                     var wait = due - DateTime.UtcNow;
                     if (wait > TimeSpan.Zero) await Task.Delay(wait);
                 }

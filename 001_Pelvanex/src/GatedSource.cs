@@ -27,8 +27,8 @@ public sealed class GatedSource : IAudioSource
             {
                 double sum = 0;
                 foreach (var s in buf) sum += (double)s * s;
-                // Divides by 16000, so the seconds are right only for a 16kHz mono stream.
-                heard(Math.Sqrt(sum / buf.Length) / 32768.0, buf.Length / 16000.0);   // seconds pace the caller's adaptivity
+                // Divides by Audio.Rate, so the seconds are right only for a 16kHz mono stream.
+                heard(Math.Sqrt(sum / buf.Length) / 32768.0, buf.Length / (double)Audio.Rate);   // seconds pace the caller's adaptivity
             }
 
             // A zeroed buffer of the same length keeps timing downstream intact; Silenced is

@@ -50,7 +50,7 @@ public static class HeardText
         // TrimStart(Lead) stops at whitespace, so the loop below removes alternating spaces and
         // marks like ", … ,".
         cleaned = cleaned.TrimStart().TrimStart(Lead);                                      // a leftover comma/ellipsis at the start of an utterance
-        while (cleaned.Length > 0 && (char.IsWhiteSpace(cleaned[0]) || System.Linq.Enumerable.Contains(Lead, cleaned[0])))
+        while (cleaned.Length > 0 && (char.IsWhiteSpace(cleaned[0]) || Lead.Contains(cleaned[0])))
             cleaned = cleaned[1..];
         return cleaned.Trim();
     }

@@ -333,7 +333,7 @@ public sealed partial class Interpreter
             {
                 // the model's audio is 24 kHz
                 if (Current is { RemoteVoice: true })
-                    Echo?.Played(samples.Length, 24000);
+                    Echo?.Played(samples.Length, LiveProtocol.PlaybackRate);
                 ThemAudio?.Invoke(samples);
                 return;
             }

@@ -62,10 +62,10 @@ public sealed partial class Interpreter
 
             var chunks = new List<(float[] Samples, bool Loud)>();
             // 1600 samples is 100 ms at 16 kHz; a remainder under that waits for the next push.
-            while (pending.Count >= 1600)
+            while (pending.Count >= LiveProtocol.ChunkSamples)
             {
-                float[] chunk = pending.GetRange(0, 1600).ToArray();
-                pending.RemoveRange(0, 1600);
+                float[] chunk = pending.GetRange(0, LiveProtocol.ChunkSamples).ToArray();
+                pending.RemoveRange(0, LiveProtocol.ChunkSamples);
                 bool loud = Pcm.Rms(chunk) >= Gate;
                 Heard++;
                 if (loud)
@@ -73,7 +73,7 @@ public sealed partial class Interpreter
                 // A loud chunk resets the quiet clock; with a 2 s tail, 20 quiet chunks in a row
                 // still send and the 21st is dropped. Before any sound the clock is infinite, so
                 // leading silence is never sent.
-                quietFor = loud ? 0 : quietFor + chunk.Length / 16000d;
+                quietFor = loud ? 0 : quietFor + chunk.Length / (double)LiveProtocol.CaptureRate;
                 if (quietFor <= QuietTail)
                     chunks.Add((chunk, loud));
             }

@@ -12,5 +12,5 @@ public static class LoopbackGap
     public static int Silence(double sinceLastPacket, double sinceFed)
         => !(sinceLastPacket >= Late)
             ? 0
-            : (int)(Math.Max(0, sinceFed) * 16000);
+            : (int)(Math.Max(0, sinceFed) * Audio.Rate);
 }

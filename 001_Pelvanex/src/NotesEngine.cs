@@ -290,7 +290,7 @@ public sealed partial class NotesEngine
         {
             // Each point keeps the earlier of its own time and the old time for the same text.
             // Points without either time stay null.
-            var times = t.Points.Select((p, i) => Min(t.PointTime(i), known.TryGetValue(p, out var k) ? k : (double?)null)).ToList();
+            var times = t.Points.Select((p, i) => Min(t.PointTime(i), known.TryGetValue(p, out var k) ? k : null)).ToList();
             t.PointTimes = times.Any(x => x.HasValue) ? times : null;
             // Min over an empty sequence of nullable doubles is null, so a topic with no timed
             // points keeps its start.
@@ -300,7 +300,7 @@ public sealed partial class NotesEngine
         foreach (var item in old.Conclusions.Concat(old.Todos))
             if (item.T is double at) items.TryAdd(item.Text, at);
         foreach (var item in next.Conclusions.Concat(next.Todos))
-            item.T = Min(item.T, items.TryGetValue(item.Text, out var k) ? k : (double?)null);
+            item.T = Min(item.T, items.TryGetValue(item.Text, out var k) ? k : null);
     }
 
     /// <summary>

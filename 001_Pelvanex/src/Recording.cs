@@ -29,8 +29,8 @@ public static class Recording /* 录音文件在哪儿、离跟上了多远 */
         // Sample counts are at 16000 per second. For example, at=4.2, fed=32000, count=16000 gives
         // 4.2-3=1.2 seconds, which returns 19200 samples. At at=3.5 the gap is only 0.5 seconds,
         // which returns 0.
-        var behind = at - (fed + count) / 16000d;
+        var behind = at - (fed + count) / (double)Audio.Rate;
 
-        return behind >= 1 ? (int)(behind * 16000d) : 0;
+        return behind >= 1 ? (int)(behind * Audio.Rate) : 0;
     }
 }

@@ -24,7 +24,7 @@ public sealed record Segment(int Index, double Start, short[] Samples)
 /// </remarks>
 public sealed class Segmenter
 {
-    public const int Rate = 16000;
+    public const int Rate = Audio.Rate;
     const    int Frame  = 480;    // 30ms — the onset vote below is counted in these
     const    int Step10 = Rate / 100;
     const    int Onset  = 3;      // consecutive voiced 10ms spans before a frame is judged speech

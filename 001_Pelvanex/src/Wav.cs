@@ -7,7 +7,7 @@ using System.Linq;
 
 public static class Wav
 {
-    public static byte[] Bytes(short[] pcm, int rate = 16000)
+    public static byte[] Bytes(short[] pcm, int rate = Audio.Rate)
     {
         using var ms = new MemoryStream();
         using var bw = new BinaryWriter(ms);
@@ -78,16 +78,16 @@ public static class Wav
     /// Box-average resample of mono samples to 16 kHz. Adequate for VAD/test material.
     public static short[] Resample(double[] mono, int rate)
     {
-        if (rate == 16000) return mono.Select(x => (short)Math.Clamp(x, short.MinValue, short.MaxValue)).ToArray();
+        if (rate == Audio.Rate) return mono.Select(x => (short)Math.Clamp(x, short.MinValue, short.MaxValue)).ToArray();
         // Integer ratio: 48000 Hz averages 3 samples per output sample, 44100 Hz only 2, and rates
         // below 16 kHz repeat samples.
-        int ratio = Math.Max(1, rate / 16000);
+        int ratio = Math.Max(1, rate / Audio.Rate);
         // The long arithmetic keeps length × 16000 from overflowing int.
-        int outLen = (int)(mono.Length * 16000L / rate);
+        int outLen = (int)(mono.Length * (long)Audio.Rate / rate);
         var out16 = new short[outLen];
         for (int i = 0; i < outLen; i++)
         {
-            int s = (int)((long)i * rate / 16000);
+            int s = (int)((long)i * rate / Audio.Rate);
             int e = Math.Min(mono.Length, s + ratio);
             double sum = 0;
             for (int j = s; j < e; j++) sum += mono[j];
