@@ -17,7 +17,7 @@ public sealed class LiveMeeting
         this.notes = notes;
         this.settings = settings;
         notes.Language = () => PelvanexLanguages.EnglishName(settings.NotesCode);
-        captionLines = new System.Collections.Generic.Dictionary<string, string>();
+        captionLines = new Dictionary<string, string>();
     }
 
     public bool Listening
@@ -44,7 +44,7 @@ public sealed class LiveMeeting
     // A single reader, so no capture callback blocks on the disk.
     private System.Threading.Channels.Channel<(short[] Buf, double At)> audio;
 
-    private System.Threading.Tasks.Task worker;
+    private Task worker;
     private long began;
     private int lines;
 
@@ -52,14 +52,14 @@ public sealed class LiveMeeting
     /// Lines of the open session that were added without a translation, by the caller's key,
     /// for SetTranslation to fill in.
     /// </summary>
-    private readonly System.Collections.Generic.Dictionary<string, string> captionLines;
+    private readonly Dictionary<string, string> captionLines;
 
     /// <summary>
     /// Every captured buffer, after it has been recorded.
     /// </summary>
-    public event System.Action<short[]> Heard;
+    public event Action<short[]> Heard;
 
-    public event System.Action Changed;
+    public event Action Changed;
 
     public IAudioSource Source => source;
 
@@ -92,10 +92,10 @@ public sealed class LiveMeeting
                 var path = Recording.Partial(Recording.SystemAudio(session.Id));
                 try
                 {
-                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
                     recorder = files.Open(path);
                 }
-                catch (System.Exception exc)
+                catch (Exception exc)
                 {
                     Log.Debug("live: recording not started " + exc.GetType().Name);
                 }
@@ -119,7 +119,7 @@ public sealed class LiveMeeting
         // fed counts the samples written to the recording so far. Only the worker touches it, so
         // it needs no lock.
         long fed = 0;
-        worker = System.Threading.Tasks.Task.Run(async () =>
+        worker = Task.Run(async () =>
         {
             await foreach (var (buf, at) in reader.ReadAllAsync())
             {
@@ -143,7 +143,7 @@ public sealed class LiveMeeting
                 {
                     Heard?.Invoke(buf);
                 }
-                catch (System.Exception exc)
+                catch (Exception exc)
                 {
                     Log.Debug("live: a listener failed " + exc.GetType().Name);
                 }
@@ -209,9 +209,9 @@ public sealed class LiveMeeting
         }
 
         // Interlocked, because captions and translations may add lines from different threads.
-        var n = System.Threading.Interlocked.Increment(ref lines);
+        var n = Interlocked.Increment(ref lines);
         // For example, the fifth line from "me" gets the id "m5-g", and from anyone else "h5-g".
-        var lid = $"{(speaker == "me" ? 'm' : 'h')}{n}-g";
+        var lineId = $"{(speaker == "me" ? 'm' : 'h')}{n}-g";
 
         var translation = dst?.Trim();
         var hasDst = translation?.Length > 0;
@@ -221,23 +221,23 @@ public sealed class LiveMeeting
         {
             lock (captionLines)
             {
-                captionLines[key] = lid;
+                captionLines[key] = lineId;
             }
         }
 
         store.Append(id, new TranscriptLine
         {
-            Id = lid,
+            Id = lineId,
             Speaker = speaker,
             Src = caption,
             Dst = hasDst ? translation : null,
             SrcLang = srcLang,
             DstLang = dstLang,
-            T = System.Math.Round(System.Math.Max(0, startedAt ?? Elapsed), 2)
+            T = Math.Round(Math.Max(0, startedAt ?? Elapsed), 2)
         });
 
         Changed?.Invoke();
-        return lid;
+        return lineId;
     }
 
     /// <summary>The translation for a line AddLine left without one.</summary>
@@ -267,7 +267,7 @@ public sealed class LiveMeeting
     }
 
     /// <summary>A stamp in the same frame as Elapsed, for work that finished after its moment.</summary>
-    public double At(System.DateTimeOffset t) => System.Math.Max(0, Elapsed - (System.DateTimeOffset.Now - t).TotalSeconds);
+    public double At(DateTimeOffset t) => Math.Max(0, Elapsed - (DateTimeOffset.Now - t).TotalSeconds);
 
     /// <summary>Sets the current problem and tells listeners when it changes.</summary>
     public void SetProblem(string problem)
@@ -298,7 +298,7 @@ public sealed class LiveMeeting
         {
             recorder.Write(pcm);
         }
-        catch (System.Exception exc)
+        catch (Exception exc)
         {
             Log.Debug($"live: recording failed {exc.GetType().Name} 0x{exc.HResult:X8}, stopped");
             // Any write failure closes the recording for the rest of the meeting, since Record
@@ -316,7 +316,7 @@ public sealed class LiveMeeting
         {
             writer?.Close();
         }
-        catch (System.Exception exc)
+        catch (Exception exc)
         {
             Log.Debug("live: recording close failed " + exc.GetType().Name);
         }
@@ -336,11 +336,11 @@ public sealed class LiveMeeting
         }
 
         // This is divided by 32768, so full-scale audio reads about 1.0.
-        return System.Math.Sqrt(sum / buf.Length) / 32768.0;
+        return Math.Sqrt(sum / buf.Length) / 32768.0;
     }
 
     /// <param name="endedAt">When the meeting actually ended, stamped on the session.</param>
-    public async System.Threading.Tasks.Task Stop(System.DateTimeOffset? endedAt = null)
+    public async Task Stop(DateTimeOffset? endedAt = null)
     {
         if (!Listening)
         {

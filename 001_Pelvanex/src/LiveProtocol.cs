@@ -48,7 +48,7 @@ public static class LiveProtocol
         }.ToJsonString();
     }
 
-    public static string AudioMessage(System.ReadOnlySpan<float> samples)
+    public static string AudioMessage(ReadOnlySpan<float> samples)
     {
         return new JsonObject
         {
@@ -57,7 +57,7 @@ public static class LiveProtocol
                 ["audio"] = new JsonObject
                 {
                     ["mimeType"] = $"audio/pcm;rate={CaptureRate}",
-                    ["data"] = System.Convert.ToBase64String(Pcm16(samples))
+                    ["data"] = Convert.ToBase64String(Pcm16(samples))
                 }
             }
         }.ToJsonString();
@@ -68,33 +68,33 @@ public static class LiveProtocol
     /// <summary>
     /// How long a connection is given to get from the socket opening to setupComplete.
     /// </summary>
-    public static readonly System.TimeSpan EstablishTimeout = System.TimeSpan.FromSeconds(15);
+    public static readonly TimeSpan EstablishTimeout = TimeSpan.FromSeconds(15);
 
     /// <summary>
     /// How far before its deadline a connection is cut off.
     /// </summary>
-    public static readonly System.TimeSpan ExpiryHeadroom = System.TimeSpan.FromSeconds(120);
+    public static readonly TimeSpan ExpiryHeadroom = TimeSpan.FromSeconds(120);
 
     /// <summary>
     /// The token rides the query as access_token, after any query the URL already has.
     /// </summary>
-    public static System.Uri ConnectUrl(System.Uri wsUrl, string token)
+    public static Uri ConnectUrl(Uri wsUrl, string token)
     {
-        var builder = new System.UriBuilder(wsUrl);
+        var builder = new UriBuilder(wsUrl);
         var query = builder.Query.TrimStart('?');
         // An existing query is kept. For example, "?v=1" becomes "v=1&access_token=..." and a bare
         // URL gets "access_token=..." alone.
-        builder.Query = ($"{query}{(query.Length > 0 ? "&" : "")}access_token={System.Uri.EscapeDataString(token)}");
+        builder.Query = ($"{query}{(query.Length > 0 ? "&" : "")}access_token={Uri.EscapeDataString(token)}");
         return builder.Uri;
     }
 
     /// <summary>16-bit little-endian, the format the service expects.</summary>
-    public static byte[] Pcm16(System.ReadOnlySpan<float> samples)
+    public static byte[] Pcm16(ReadOnlySpan<float> samples)
     {
         var pcm = new byte[samples.Length * 2];
         for (var i = 0; i < samples.Length; i++)
         {
-            float s = System.Math.Clamp(samples[i], -1f, 1f);
+            float s = Math.Clamp(samples[i], -1f, 1f);
             // Negative values scale by 32768 and positive by 32767, so -1 maps to -32768 and 1 to
             // 32767 without overflowing a short.
             var v = (short)(s < 0 ? s * 32768f : s * 32767f);
@@ -106,7 +106,7 @@ public static class LiveProtocol
         return pcm;
     }
 
-    public static float[] Floats(System.ReadOnlySpan<byte> pcm16)
+    public static float[] Floats(ReadOnlySpan<byte> pcm16)
     {
         // An odd trailing byte is dropped.
         var samples = new float[pcm16.Length / 2];
@@ -171,14 +171,14 @@ public static class LiveProtocol
             ? (Text: src, Done: Flag(content["inputTranscription"]?["finished"]))
             : ((string Text, bool Done)?)null;
 
-        var translation = new System.Collections.Generic.List<(string, bool)>();
+        var translation = new List<(string, bool)>();
         var dst = NonEmpty(content["outputTranscription"]?["text"]);
         if (dst != null)
         {
             translation.Add((dst, Flag(content["outputTranscription"]?["finished"])));
         }
 
-        var audio = new System.Collections.Generic.List<float[]>();
+        var audio = new List<float[]>();
         string audioMime = null;
         foreach (var part in content["modelTurn"]?["parts"] as JsonArray ?? new JsonArray())
         {
@@ -214,9 +214,9 @@ public static class LiveProtocol
 
             try
             {
-                audio.Add(Floats(System.Convert.FromBase64String(b64)));
+                audio.Add(Floats(Convert.FromBase64String(b64)));
             }
-            catch (System.FormatException)
+            catch (FormatException)
             {
                 // Bad base64 drops only that part. The rest of the message is still used.
                 continue;
@@ -260,13 +260,13 @@ public static class LiveProtocol
 
         public (string Text, bool Done)? Source { get; init; }
 
-        public System.Collections.Generic.List<(string Text, bool Done)> Translation
+        public List<(string Text, bool Done)> Translation
         {
             get;
             init;
         } = [];
 
-        public System.Collections.Generic.List<float[]> Audio
+        public List<float[]> Audio
         {
             get;
             init;

@@ -11,7 +11,7 @@ public sealed class RelayNotesModel : INotesModel
 
     public bool Ready => relay.SignedIn;
 
-    public async System.Threading.Tasks.Task<string> Chat(string system, string user, int maxTokens, TimeSpan timeout)
+    public async Task<string> Chat(string system, string user, int maxTokens, TimeSpan timeout)
     {
         // The timeout covers the whole relay call; disposal happens only after the await
         // completes.

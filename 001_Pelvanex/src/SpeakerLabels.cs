@@ -51,7 +51,7 @@ public static class SpeakerLabels
     public static MeetingNotes Named(MeetingNotes notes, IReadOnlyDictionary<int, string> names)
     {
         if (names.Count == 0) return notes;
-        string Sub(string text)
+        string Relabel(string text)
         {
             // Text that mentions neither label form is returned as is, skipping every replace.
             if (!text.Contains("说话人") && !text.Contains("Speaker")) return text;
@@ -63,26 +63,26 @@ public static class SpeakerLabels
         }
         // Each note item is copied, never edited in place, so the caller's notes keep their
         // machine labels.
-        NoteItem It(NoteItem i) => new()
+        NoteItem Item(NoteItem i) => new()
         {
-            Text = Sub(i.Text),
-            Owner = i.Owner is { } o ? Sub(o) : null,
+            Text = Relabel(i.Text),
+            Owner = i.Owner is { } o ? Relabel(o) : null,
             Support = i.Support,
             T = i.T,
         };
-        NoteTopic Tp(NoteTopic t) => new()
+        NoteTopic Topic(NoteTopic t) => new()
         {
-            Start = t.Start, Title = Sub(t.Title), Summary = Sub(t.Summary),
-            Points = t.Points.Select(Sub).ToList(), PointTimes = t.PointTimes, Fishbone = t.Fishbone,
+            Start = t.Start, Title = Relabel(t.Title), Summary = Relabel(t.Summary),
+            Points = t.Points.Select(Relabel).ToList(), PointTimes = t.PointTimes, Fishbone = t.Fishbone,
         };
         return new MeetingNotes
         {
-            Summary = Sub(notes.Summary), Title = notes.Title,
+            Summary = Relabel(notes.Summary), Title = notes.Title,
             Covered = notes.Covered, Final = notes.Final, UpdatedAt = notes.UpdatedAt,
             Terms = notes.Terms,  // terms are not about voices: they survive the labels untouched
-            Topics = notes.Topics.Select(Tp).ToList(),
-            Conclusions = notes.Conclusions.Select(It).ToList(),
-            Todos = notes.Todos.Select(It).ToList(),
+            Topics = notes.Topics.Select(Topic).ToList(),
+            Conclusions = notes.Conclusions.Select(Item).ToList(),
+            Todos = notes.Todos.Select(Item).ToList(),
         };
     }
 
