@@ -100,7 +100,7 @@ public sealed class MingCaptionLeg : ILiveLeg
         {
             FullMode = BoundedChannelFullMode.DropOldest,
             SingleReader = true,
-        }, _ => { Interlocked.Increment(ref dropped); Interlocked.Decrement(ref busy); Log.Debug($"ming: segment {_.Index} dropped, queue full"); });
+        }, evicted => { Interlocked.Increment(ref dropped); Interlocked.Decrement(ref busy); Log.Debug($"ming: segment {evicted.Index} dropped, queue full"); });
 
         // busy counts every sentence emitted until it leaves the pipeline. The loop's finally
         // decrements it after sending, and the drop callback decrements it on eviction. The branch

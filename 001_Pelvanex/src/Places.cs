@@ -11,11 +11,11 @@ public static class Places
         var room = false;
         var line = false;
 
-        foreach (var scribble in lines)
+        foreach (var transcriptLine in lines)
         {
-            if (scribble.Speaker == "them")
+            if (transcriptLine.Speaker == "them")
             {
-                if (scribble.Via == "room") room = true;
+                if (transcriptLine.Via == "room") room = true;
                 else line = true;
 
                 if (room && line) return true;
@@ -32,13 +32,13 @@ public static class Places
         // marks a start.
         var seat = "\0";
 
-        foreach (var scribble in lines)
+        foreach (var transcriptLine in lines)
         {
-            var place = scribble.Speaker == "me" ? "me" : scribble.Via;
+            var place = transcriptLine.Speaker == "me" ? "me" : transcriptLine.Via;
 
             // My own lines never mark a start, but they still move the seat, so when "them" speaks
             // again after me it begins a new stretch.
-            if (scribble.Speaker != "me" && place != seat) starts.Add(scribble.Id);
+            if (transcriptLine.Speaker != "me" && place != seat) starts.Add(transcriptLine.Id);
 
             seat = place;
         }
