@@ -7,7 +7,7 @@ using System.Linq;
 /// Decides when a meeting has actually ended — a pure fold over the same 2-second microphone reads
 /// the watchdog already makes, so it owns no device and no threads and needs no Windows: the caller
 /// passes in "is anything talking?" and "who holds the mic?" every tick and gets back whether the
-/// meeting is over. Kept out of MeetingWatchdog for that reason — split the bus so testable logic
+/// meeting is over. Kept out of the Controller's watchdog for that reason — split the bus so testable logic
 /// and Win32 don't rot together.
 ///
 /// Two independent ways to end, and they MUST stay independent: an app signal is meaningful even
