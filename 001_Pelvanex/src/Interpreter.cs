@@ -28,7 +28,7 @@ public sealed partial class Interpreter
     public int DebugFailConnects { get; set; }
 }
 
-/// <summary>The translator itself (class contract above): two live legs and the conversation held
+/// <summary>The translator itself: two live legs and the conversation held
 ///     between them, one worker task per interpreter.</summary>
 public sealed partial class Interpreter
 {
