@@ -244,7 +244,7 @@ static class DebugServer
                 };
                 // Sharing and revoking run in the background and report only to the log; the reply
                 // is the state at the moment the job starts.
-                _ = System.Threading.Tasks.Task.Run(async () =>
+                _ = Task.Run(async () =>
                 {
                     var outcome = await client.Share(session, options);
                     Log.Debug(outcome is ShareClient.Outcome.Shared ok
@@ -256,7 +256,7 @@ static class DebugServer
             }
             case "shareoff":
                 if (ShareStore.Read(arg) is not { } record) return new JsonObject { ["error"] = arg + " not shared" };
-                _ = System.Threading.Tasks.Task.Run(async () => Log.Debug($"share: off {await new ShareClient(app.Relay).Revoke(record, arg)}"));
+                _ = Task.Run(async () => Log.Debug($"share: off {await new ShareClient(app.Relay).Revoke(record, arg)}"));
                 goto case "state";
             default:
                 return new JsonObject { ["error"] = "unknown command " + command };

@@ -861,15 +861,15 @@ internal sealed class MainWindow : Window
         };
         scroll.ManipulationStarted += (_, _) => UserScrolled();
 
-        var body2 = new Grid { Children = { scroll, pinned } };
+        var page = new Grid { Children = { scroll, pinned } };
         // The back button exists only alongside a player. Otherwise the old reference is cleared
         // so UpdateBack does nothing.
-        if (playerFooter is not null) body2.Children.Add(BackToPlaying());
+        if (playerFooter is not null) page.Children.Add(BackToPlaying());
         else backButton = null;
         var dock = new Grid();
         dock.RowDefinitions.Add(new RowDefinition());
         dock.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        dock.Children.Add(body2);
+        dock.Children.Add(page);
         if (playerFooter is not null)
         {
             Grid.SetRow(playerFooter, 1);
@@ -1176,7 +1176,7 @@ internal sealed class MainWindow : Window
     private static TextBlock? FindTime(System.Windows.Controls.Panel row)
     {
         var meta = row.Children.OfType<System.Windows.Controls.Panel>().FirstOrDefault();
-        return meta?.Children.OfType<TextBlock>().FirstOrDefault(t => ((FrameworkElement)t).Tag as string == "time");
+        return meta?.Children.OfType<TextBlock>().FirstOrDefault(t => t.Tag as string == "time");
     }
 
     /// <summary>One line of the transcript: a time you can press and an

@@ -57,7 +57,7 @@ internal sealed partial class NotesWindow
 
         // The notes status counts only while listening and only in the three states that Bars
         // shows. Other status changes leave the bars as they are.
-        var notesKey = $"{app.Live.Problem}|{(app.Live.Listening && app.Notes.Status is NotesEngine.State.RateLimited or NotesEngine.State.Unreachable or NotesEngine.State.Failed ? (object)app.Notes.Status : null)}|{app.Settings.ShowInCapture}|{hiddenFromCapture}";
+        var notesKey = $"{app.Live.Problem}|{(app.Live.Listening && app.Notes.Status is NotesEngine.State.RateLimited or NotesEngine.State.Unreachable or NotesEngine.State.Failed ? app.Notes.Status : null)}|{app.Settings.ShowInCapture}|{hiddenFromCapture}";
         if (notesKey != barsKey)
         {
             barsKey = notesKey;
@@ -254,8 +254,7 @@ internal sealed partial class NotesWindow
                 stack.Children.Add(Gap(Ui.Text(last.Src, 13, NightBody, null, true), 6, top: true));
             stack.Children.Add(Gap(Ui.Text(last.Dst ?? last.Src, 16, Brushes.White, FontWeights.Bold, true), 6, top: true));
         }
-        var card = new Border { Background = Palette.Night, CornerRadius = new CornerRadius(14), Padding = new Thickness(16, 14, 16, 14), Child = stack, MinHeight = 96 };
-        return card;
+        return new Border { Background = Palette.Night, CornerRadius = new CornerRadius(14), Padding = new Thickness(16, 14, 16, 14), Child = stack, MinHeight = 96 };
     }
 
     private FrameworkElement TabRow()

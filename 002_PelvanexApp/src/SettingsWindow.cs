@@ -55,7 +55,7 @@ internal sealed class SettingsWindow : Window
     /// <summary>
     /// The account event may arrive off the UI thread, so the redraw is queued on the dispatcher.
     /// </summary>
-    void OnAccountChanged() => Dispatcher.BeginInvoke((Action)Render);
+    void OnAccountChanged() => Dispatcher.BeginInvoke(Render);
 
     void Render()
     {
@@ -360,7 +360,7 @@ internal sealed class SettingsWindow : Window
         Render();
         // Progress callbacks may come off the UI thread, so each one is marshalled to the
         // dispatcher before redrawing.
-        var result = await CableInstaller.Install(p => Dispatcher.BeginInvoke((Action)(() => { cableProgress = p; Render(); })));
+        var result = await CableInstaller.Install(p => Dispatcher.BeginInvoke(() => { cableProgress = p; Render(); }));
         // Cleared on every outcome, so the card goes back to the install button or to the
         // installed badge.
         cableProgress = null;

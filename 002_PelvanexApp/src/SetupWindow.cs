@@ -274,7 +274,7 @@ sealed class SetupWindow : Window
         {
             // Finished steps get a check; the current one a dark dot; later ones a pale dot.
             FrameworkElement mark = i < done
-                ? (FrameworkElement)Ui.Icon("M4.5,10.5 L8,14 L15.5,6", 14, Palette.Success, fill: false, stroke: 1.8)
+                ? Ui.Icon("M4.5,10.5 L8,14 L15.5,6", 14, Palette.Success, fill: false, stroke: 1.8)
                 : new Ellipse { Width = 8, Height = 8, Fill = i == done ? Palette.Ink : Palette.Line, Margin = new Thickness(3), VerticalAlignment = System.Windows.VerticalAlignment.Center };
             var row = Ui.Row(10, mark,
                              Ui.Text(steps[i], 14, i <= done ? Palette.Ink : Palette.Secondary));

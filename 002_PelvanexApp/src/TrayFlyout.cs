@@ -109,9 +109,9 @@ internal sealed class TrayFlyout : Window
 
         // ---- State.
         var state = live.Listening && live.SessionId != null
-            && app.Store.Get(live.SessionId) is { } s1
+            && app.Store.Get(live.SessionId) is { } session
             ? Ui.Row(6, Ui.LiveDot(6), Ui.Text(Strings.L("正在听") + " " +
-                Languages.Clock((DateTimeOffset.Now - s1.StartedAt).TotalSeconds),
+                Languages.Clock((DateTimeOffset.Now - session.StartedAt).TotalSeconds),
                 13, Palette.Secondary))
             : app.AutoEnded
                 ? Ui.Row(6, Ui.Dot(Palette.Tertiary, 6), Ui.Text(Strings.L("会议已自动结束"), 13, Palette.Secondary))
@@ -181,16 +181,16 @@ internal sealed class TrayFlyout : Window
             var fix = Ui.Button(Strings.L("打开设置"), () => t.Do(app.ShowAccountSettings), Ui.Kind.Primary, height: 30);
             fix.VerticalAlignment = VerticalAlignment.Center;
             fix.Margin = new Thickness(10, 0, 0, 0);
-            var row2 = new DockPanel();
+            var problemBar = new DockPanel();
             DockPanel.SetDock(fix, Dock.Right);
             // The button is added first so it keeps its docked place and the problem text fills
             // the rest.
-            row2.Children.Add(fix);
-            row2.Children.Add(row);
+            problemBar.Children.Add(fix);
+            problemBar.Children.Add(row);
             content.Children.Add(new Border
             {
                 Background = Palette.AccentPale, CornerRadius = new CornerRadius(9),
-                Padding = new Thickness(10), Margin = new Thickness(0, 14, 0, 0), Child = row2
+                Padding = new Thickness(10), Margin = new Thickness(0, 14, 0, 0), Child = problemBar
             });
         }
 
@@ -202,11 +202,11 @@ internal sealed class TrayFlyout : Window
             var banner = Ui.Stack(3,
                 Ui.Text(app.EndingTitle(pending), 13, Palette.Ink, System.Windows.FontWeights.Bold, wrap: true),
                 Ui.Text(Strings.LF("%lld 秒后结束会议并整理纪要", Controller.EndingLeft(pending)), 12, Palette.Secondary, wrap: true));
-            var actions2 = Ui.Row(8,
+            var choices = Ui.Row(8,
                 Ui.Button(Strings.L("继续记录"), app.KeepRecording, Ui.Kind.Primary, height: 32),
                 Ui.Button(Strings.L("现在结束"), () => { Hide(); app.StopListening(); }, height: 32));
-            actions2.Margin = new Thickness(0, 8, 0, 0);
-            banner.Children.Add(actions2);
+            choices.Margin = new Thickness(0, 8, 0, 0);
+            banner.Children.Add(choices);
             actions.Children.Add(new Border
             {
                 Background = Palette.AccentPale, CornerRadius = new CornerRadius(10),
@@ -272,8 +272,8 @@ internal sealed class TrayFlyout : Window
         var outBits = Ui.Stack(2,
             Ui.Text(Strings.L("翻译我说的话"), 14, Palette.Ink, Palette.Strong),
             Ui.Text(outNote ?? (app.MicOn
-                    ? (plan ?? app.Route).MeCable is { } out1
-                        ? Strings.LF("会议软件的麦克风选 %@", out1.OutputName)
+                    ? (plan ?? app.Route).MeCable is { } meCable
+                        ? Strings.LF("会议软件的麦克风选 %@", meCable.OutputName)
                         : Strings.L("对方听到翻译后的声音")
                     : Strings.L("关着 · 只翻译对方")), 12,
                 outNote != null ? Palette.AccentText : Palette.Secondary, wrap: true));
@@ -296,16 +296,14 @@ internal sealed class TrayFlyout : Window
         // ---- Where each meeting app's audio should go, one hint per app.
         foreach (var (proc, all) in app.MeetingApps)
         {
-            // This is the same rule as plan above: no plan while interpreting.
-            var plan2 = app.Interpreting == null ? app.Route : null;
             // Only the first advice for each app is shown. Routing advice needs a matching cable
             // in the route, otherwise that app shows nothing.
             var one = all.FirstOrDefault() switch
             {
                 MeetingAudio.Advice.SpeakerIsMyCable => Strings.LF("%@ 的扬声器不能选翻译麦克风那条线", proc.Name),
-                MeetingAudio.Advice.SpeakerNotCable when (plan2 ?? app.Route).ThemCable is { } front =>
+                MeetingAudio.Advice.SpeakerNotCable when (plan ?? app.Route).ThemCable is { } front =>
                     Strings.LF("%@ 的扬声器还没选 %@", proc.Name, front.InputName),
-                MeetingAudio.Advice.MicNotCable when (plan2 ?? app.Route).MeCable is { } mine =>
+                MeetingAudio.Advice.MicNotCable when (plan ?? app.Route).MeCable is { } mine =>
                     Strings.LF("%@ 的麦克风还没选 %@", proc.Name, mine.OutputName),
                 _ => null
             };
@@ -318,8 +316,8 @@ internal sealed class TrayFlyout : Window
         var inBits = Ui.Stack(2,
             Ui.Text(Strings.L("对方的话"), 14, Palette.Ink, Palette.Strong),
             Ui.Text(s.RemoteVoice && plan is { ThemVoice: false } ? Controller.RouteNote(plan)
-                : s.RemoteVoice && plan?.ThemCable is { } in1
-                    ? Strings.LF("会议软件的扬声器选 %@", in1.InputName)
+                : s.RemoteVoice && plan?.ThemCable is { } themCable
+                    ? Strings.LF("会议软件的扬声器选 %@", themCable.InputName)
                     : pin, 12,
                 plan is { ThemVoice: false } && s.RemoteVoice ? Palette.AccentText : Palette.Secondary, wrap: true));
         var inSeg = Ui.Row(4,
@@ -415,8 +413,8 @@ internal sealed class TrayFlyout : Window
         // A fixed MinWidth makes the values on successive rows start at the same x.
         caption.MinWidth = 76;
         caption.Margin = new Thickness(0, 0, 12, 0);
-        var value2 = Ui.Row(8, Ui.Text(value, 15, Palette.Ink));
-        if (tag != null) value2.Children.Add(Gap2(Ui.Badge(tag)));
+        var valueRow = Ui.Row(8, Ui.Text(value, 15, Palette.Ink));
+        if (tag != null) valueRow.Children.Add(Beside(Ui.Badge(tag)));
         var chevron = Ui.Icon("M6,8 L10,12 L14,8", 14, Palette.Secondary, stroke: 1.6);
         var content = new DockPanel();
         DockPanel.SetDock(caption, Dock.Left);
@@ -424,7 +422,7 @@ internal sealed class TrayFlyout : Window
         content.Children.Add(caption);
         content.Children.Add(chevron);
         // The value is added last, so it fills the space between caption and chevron.
-        content.Children.Add(value2);
+        content.Children.Add(valueRow);
         caption.VerticalAlignment = VerticalAlignment.Center;
 
         var button = new Button
@@ -453,7 +451,7 @@ internal sealed class TrayFlyout : Window
             }
             menu.IsOpen = true;
         };
-        FrameworkElement Gap2(FrameworkElement q) { q.Margin = new Thickness(8, 0, 0, 0); return q; }
+        FrameworkElement Beside(FrameworkElement q) { q.Margin = new Thickness(8, 0, 0, 0); return q; }
         // The accessible name combines caption and value, for example "对方说 English".
         AutomationProperties.SetName(button, label + " " + value);
         return button;

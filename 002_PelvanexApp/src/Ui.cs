@@ -87,7 +87,7 @@ internal static class Ui
                 fe.Margin = new(fe.Margin.Left + gap, fe.Margin.Top, fe.Margin.Right, fe.Margin.Bottom);
             // Row centres every element vertically and overwrites any alignment the caller set
             // before.
-            if (child is FrameworkElement fe2) fe2.VerticalAlignment = VerticalAlignment.Center;
+            if (child is FrameworkElement element) element.VerticalAlignment = VerticalAlignment.Center;
             panel.Children.Add(child);
         }
         return panel;
