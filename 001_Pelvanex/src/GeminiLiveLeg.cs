@@ -282,7 +282,7 @@ public sealed class GeminiLiveLeg : IDisposable, ILiveLeg
             if (message.Caption is { } caption) Caption?.Invoke(true, caption);
             return;
         }
-        if (message.Source is { } source) Transcript?.Invoke(TextKind.Source, source.Item1, source.Item2);
+        if (message.Source is { } source) Transcript?.Invoke(TextKind.Source, source.Text, source.Done);
         foreach (var (translated, isFinal) in message.Translation) Transcript?.Invoke(TextKind.Translation, translated, isFinal);
         if (WantsAudio)
         {
