@@ -906,12 +906,12 @@ sealed class Controller
         await Task.Delay(TimeSpan.FromSeconds(seconds));
         var samples = recorder.Stop();
         // Written as 16000 Hz; the duration logged below uses the same rate.
-        File.WriteAllBytes(parts[1], Wav.Bytes(samples, 16000));
+        File.WriteAllBytes(parts[1], Wav.Bytes(samples, Audio.Rate));
         double sum = 0;
         // The RMS is computed over 16-bit samples and divided by 32768 to give a 0–1 level. Max(1)
         // keeps an empty recording from dividing by zero.
         foreach (var s in samples) sum += (double)s * s;
-        Log.Debug($"record: {samples.Length / 16000d:F1} s from {device.Name}, rms {Math.Sqrt(sum / Math.Max(1, samples.Length)) / 32768d:F4}");
+        Log.Debug($"record: {samples.Length / (double)Audio.Rate:F1} s from {device.Name}, rms {Math.Sqrt(sum / Math.Max(1, samples.Length)) / 32768d:F4}");
     }
 
     public void HideNotes() { if (NotesVisible) ToggleNotes(); }
@@ -1222,7 +1222,7 @@ sealed class Controller
         ["routeNotes"] = string.Join(",", Route.Notes),
         ["meetingApps"] = string.Join("; ", MeetingApps.Select(m => $"{m.App.Name}: out {string.Join("/", m.App.Speakers.Select(d => d.Description))} in {string.Join("/", m.App.Mics.Select(d => d.Description))} → {string.Join(",", m.Advice)}")),
         ["interp"] = interp?.Engine is { } n ? $"{n.State} drops {n.Drops} mints {n.Mints} billed {n.BilledMinutes:F2}" : null,
-        ["liveThem"] = interp?.Engine.LiveThem.Item2, ["echo"] = interp is null ? null : !EchoGuard.Needed(interp.Plan) ? "not needed" : interp.EchoCancelled ? "system aec" : "half duplex", ["liveMe"] = interp?.Engine.LiveMe.Item2,
+        ["liveThem"] = interp?.Engine.LiveThem.Dst, ["echo"] = interp is null ? null : !EchoGuard.Needed(interp.Plan) ? "not needed" : interp.EchoCancelled ? "system aec" : "half duplex", ["liveMe"] = interp?.Engine.LiveMe.Dst,
         ["autostart"] = AutoStart.Enabled,
         ["ending"] = Ending is { } e ? $"{EndingTitle(e)} · {EndingLeft(e)}" : null,
         ["autoEnded"] = AutoEnded,

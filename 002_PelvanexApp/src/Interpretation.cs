@@ -197,7 +197,7 @@ internal sealed class DevicePlayer(AudioDevice device, int rate)
 /// What the model's voice is played at: 24 kHz mono.
 internal static class TtsPlayer
 {
-    public const int OutRate = 24000;
+    public const int OutRate = LiveProtocol.PlaybackRate;
 }
 
 /// What the capture path hands on: 16 kHz mono.

@@ -640,22 +640,22 @@ sealed class Onboarding : Window
         var speak = AudioRoute.Decide(app.Devices, wantVoice: false, wantSpeak: true);
         var voice = AudioRoute.Decide(app.Devices, wantVoice: true, wantSpeak: false);
         // These fallback names are used when no matching cable end is found.
-        string mine = speak.MeCable?.OutputName ?? "CABLE Output";
-        string theirs = voice.ThemCable?.InputName ?? "CABLE Input";
+        string mine = speak.MeCable?.OutputName ?? VirtualCable.OutputName;
+        string theirs = voice.ThemCable?.InputName ?? VirtualCable.InputName;
 
         // Every row reports which meeting apps are already pointed at the route that row
         // needs: a green tick when one is, otherwise which of them still use another device.
-        var apps = app.MeetingApps.Select(m => m.Item1).ToList();
+        var apps = app.MeetingApps.Select(m => m.App).ToList();
         FrameworkElement Where(Func<MeetingAudio.App, bool> ok, Func<MeetingAudio.App, bool> seen)
         {
-            var using_ = apps.Where(seen).ToList();
+            var seenApps = apps.Where(seen).ToList();
             // Shows the neutral placeholder until a cable exists and at least one meeting app is
             // using a device of the relevant kind.
-            if (!cable || using_.Count == 0)
+            if (!cable || seenApps.Count == 0)
                 return Ui.Text(Strings.L("开会时这里会打勾"), 13, Palette.Secondary);
-            var right = using_.Where(ok).Select(a => a.Name).ToList();
+            var right = seenApps.Where(ok).Select(a => a.Name).ToList();
             if (right.Count > 0) return Tick(string.Join(", ", right));
-            return Ui.Text(Strings.LF("%@ 还没选", string.Join(", ", using_.Select(a => a.Name))), 13, Palette.AccentText);
+            return Ui.Text(Strings.LF("%@ 还没选", string.Join(", ", seenApps.Select(a => a.Name))), 13, Palette.AccentText);
         }
 
         // An app counts as ready when any of its microphones is the cable end chosen for Speak.
