@@ -101,8 +101,6 @@ internal sealed class TrayFlyout : Window
 
     private FrameworkElement Build()
     {
-        var t = this;
-        var app = this.app;
         var live = app.Live;
         var s = app.Settings;
         var content = new StackPanel { Margin = new Thickness(18, 18, 18, 18) };
@@ -126,7 +124,7 @@ internal sealed class TrayFlyout : Window
             Ui.Row(12, AppIcon.Small(40),
                 Ui.Stack(1, Ui.Text(Strings.L("Pelvanex"), 17, Palette.Ink, Palette.Strong), state)),
             Ui.IconButton("M12.5,10 A2.5,2.5 0 1 1 7.5,10 A2.5,2.5 0 1 1 12.5,10 Z M10,2.5 V4.5 M10,15.5 V17.5 M2.5,10 H4.5 M15.5,10 H17.5 M4.7,4.7 L6.1,6.1 M13.9,13.9 L15.3,15.3 M4.7,15.3 L6.1,13.9 M13.9,6.1 L15.3,4.7",
-                Strings.L("打开设置"), () => t.Do(app.ShowSettings)));
+                Strings.L("打开设置"), () => Do(app.ShowSettings)));
         content.Children.Add(header);
 
         // ---- Update, when there is one.
@@ -145,7 +143,7 @@ internal sealed class TrayFlyout : Window
             var update = Ui.Stack(2,
                 Ui.Text(Strings.LF("新版本 %@", fresh.Version), 13, Palette.Ink, Palette.Strong),
                 Ui.Text(detail, 11, Palette.Secondary, wrap: true),
-                Ui.LinkText(Strings.L("更新说明"), () => t.Do(app.OpenReleaseNotes), 11));
+                Ui.LinkText(Strings.L("更新说明"), () => Do(app.OpenReleaseNotes), 11));
             // With no Setup the button offers a download; with one, an install, or a retry after a
             // failure.
             var download = Ui.Button(fresh.Setup == null ? Strings.L("下载")
@@ -178,7 +176,7 @@ internal sealed class TrayFlyout : Window
         if (app.Problem is { } problem)
         {
             var row = Ui.Stack(2, Ui.Text(problem, 13, Palette.AccentText, Palette.Strong, wrap: true));
-            var fix = Ui.Button(Strings.L("打开设置"), () => t.Do(app.ShowAccountSettings), Ui.Kind.Primary, height: 30);
+            var fix = Ui.Button(Strings.L("打开设置"), () => Do(app.ShowAccountSettings), Ui.Kind.Primary, height: 30);
             fix.VerticalAlignment = VerticalAlignment.Center;
             fix.Margin = new Thickness(10, 0, 0, 0);
             var problemBar = new DockPanel();
@@ -222,10 +220,10 @@ internal sealed class TrayFlyout : Window
             row.ColumnDefinitions.Add(new ColumnDefinition());
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
             row.ColumnDefinitions.Add(new ColumnDefinition());
-            var stop = Ui.Button(Strings.L("结束"), () => t.Do(() => app.RequestStop()),
+            var stop = Ui.Button(Strings.L("结束"), () => Do(() => app.RequestStop()),
                 Ui.Kind.Pale, "M6.5,4 H13.5 A2.5,2.5 0 0 1 16,6.5 V13.5 A2.5,2.5 0 0 1 13.5,16 H6.5 A2.5,2.5 0 0 1 4,13.5 V6.5 A2.5,2.5 0 0 1 6.5,4 Z", 48, iconFill: true);
             var notes = Ui.Button(app.NotesVisible ? Strings.L("隐藏纪要窗") : Strings.L("显示纪要"),
-                () => t.Do(app.ToggleNotes), Ui.Kind.Standard, "M5.5,2.5 H11.5 L15,6 V17.5 H5.5 Z M11.5,2.5 V6 H15 M8,10 H13 M8,13 H13", 48);
+                () => Do(app.ToggleNotes), Ui.Kind.Standard, "M5.5,2.5 H11.5 L15,6 V17.5 H5.5 Z M11.5,2.5 V6 H15 M8,10 H13 M8,13 H13", 48);
             // Column 1 is the fixed 8-pixel gap, so Stop and Notes split the remaining width
             // equally.
             Grid.SetColumn(notes, 2);
@@ -245,7 +243,7 @@ internal sealed class TrayFlyout : Window
                 HorizontalContentAlignment = HorizontalAlignment.Center
             };
             start.Template = Surface(12, dim: true);
-            start.Click += (_, _) => t.Do(() => app.ToggleListening());
+            start.Click += (_, _) => Do(() => app.ToggleListening());
             // The content is a composite row, so the accessible name is set explicitly.
             AutomationProperties.SetName(start, Strings.L("开始听"));
             actions.Children.Add(start);
@@ -285,7 +283,7 @@ internal sealed class TrayFlyout : Window
             // The link appears only when translated speech is used in either direction and no
             // virtual cable is found among the devices.
             if (VirtualCables.Find(app.Devices).Count == 0)
-                content.Children.Add(Gap(Ui.LinkText(Strings.L("装 VB-Cable"), () => t.Do(() =>
+                content.Children.Add(Gap(Ui.LinkText(Strings.L("装 VB-Cable"), () => Do(() =>
                 {
                     app.ShowSettings();
                     // The settings window is opened before the page is selected.
@@ -347,9 +345,9 @@ internal sealed class TrayFlyout : Window
         bottom.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
         bottom.ColumnDefinitions.Add(new ColumnDefinition());
         var records = Ui.Button(Strings.L("会议记录"),
-            () => t.Do(app.ShowRecords), Ui.Kind.Standard, "M5.5,2.5 H11.5 L15,6 V17.5 H5.5 Z M11.5,2.5 V6 H15 M8,10 H13 M8,13 H13", 42);
+            () => Do(app.ShowRecords), Ui.Kind.Standard, "M5.5,2.5 H11.5 L15,6 V17.5 H5.5 Z M11.5,2.5 V6 H15 M8,10 H13 M8,13 H13", 42);
         var quit = Ui.Button(Strings.L("退出"),
-            () => t.Do(() => app.Quit()), Ui.Kind.Standard, "M10,3 V10 M6,5.5 A6,6 0 1 0 14,5.5", 42);
+            () => Do(() => app.Quit()), Ui.Kind.Standard, "M10,3 V10 M6,5.5 A6,6 0 1 0 14,5.5", 42);
         Grid.SetColumn(quit, 2);
         bottom.Children.Add(records);
         bottom.Children.Add(quit);
