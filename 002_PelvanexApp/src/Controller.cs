@@ -108,7 +108,7 @@ sealed class Controller
         Notes.Changed += Changed;
         Store.Changed += _ => Changed();
         // Off the capture thread, onto the UI thread.
-        Store.Words += id => Dispatch.BeginInvoke((() => HeardWords(id)));
+        Store.Words += id => Dispatch.BeginInvoke(() => HeardWords(id));
         FolderExport = new FolderExporter(Store, Settings, null)
         {
             Post = a => Dispatch.BeginInvoke(a),
