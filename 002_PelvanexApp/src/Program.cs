@@ -20,8 +20,8 @@ static class Program
 
             // A null process path becomes an empty string, which is compared against the install
             // path.
-            var lg = LegacyUpgrade.Parse(args, runningInstalled: SetupPlan.Same(Environment.ProcessPath ?? "", Install.Exe));
-            if (lg.FromUpdater) return SetupWindow.RunFrom1x(lg);
+            var legacy = LegacyUpgrade.Parse(args, runningInstalled: SetupPlan.Same(Environment.ProcessPath ?? "", Install.Exe));
+            if (legacy.FromUpdater) return SetupWindow.RunFrom1x(legacy);
 
             switch (SetupPlan.Decide(dev: false, Environment.ProcessPath ?? "", Install.Exe,
                 Install.InstalledVersion(), Controller.Version))
